@@ -1,0 +1,61 @@
+using System;
+using System.Threading;
+using AutoMate.Constructs.v11;
+using AutoMate.Plugins.Advanced.Actions;
+using AutoMate.Plugins.Advanced.Activities.TaskActions;
+using AutoMate.Plugins.Advanced.Binders.TaskActions;
+using AutoMate.Plugins.Advanced.OperationManager;
+using AutoMate.Resources.Plugins.Advanced;
+using AutoMate.Plugins.Runtime;
+
+namespace AutoMate.Plugins.Advanced.Runtime.Activities.TaskActions
+{
+    [ActivityRuntime(Executes = typeof(AutoMate.Plugins.Advanced.Activities.TaskActions.TriggerTaskActivity))]
+    public class TriggerTaskRuntime : ActivityRuntime
+    {
+        private AutoMateManager AutomateManager;
+
+        public TriggerTaskRuntime()
+        {
+            AutomateManager = new AutoMateManager();
+        }
+
+        protected override void ExecuteStep(ExecuteArgs args)
+        {
+            var p = args.Parameters;
+            TriggerTaskBinder binder = (TriggerTaskBinder)args.Binder;
+
+            var mTask = binder.RManagedTask;
+            var password = binder.TaskPassword;
+
+            Log(R.ActivityRunningTriggeringTask, mTask);
+            var taskid = GetManagedTaskId(mTask);
+
+            // If Muffle swallows this error, the run request is still sent with an empty ID.
+            if (string.IsNullOrEmpty(taskid))
+            {
+                Muffle(() => 
+                {
+                    throw new ActivityException(AutomateActionErrors.TaskFileDoesNotExist, R.MissingTask);
+                });
+            }
+
+            try
+            {
+                AutomateManager.OpenConnection();
+                AutomateManager.RequestTaskRun(taskid, password);
+                // Same short wait before pumping messages as for enable and disable, so the
+                // server's reply can be handled.
+                Thread.Sleep(250);
+                PumpMessages();
+            }
+            catch (Exception e)
+            {
+                Muffle(() => 
+                {
+                    throw new ActivityException(AutomateActionErrors.TaskFailure, e.Message);
+                });
+            }
+        }
+    }
+}
