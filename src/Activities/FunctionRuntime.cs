@@ -18,10 +18,10 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
         /// </summary>
         protected object GetObjectFromAssembly(Assembly asm, string argType)
         {
-            Type objType = asm.GetType(argType);
+            System.Type objType = asm.GetType(argType);
             if (objType == null)
             {
-                foreach (Type t in asm.GetTypes())
+                foreach (System.Type t in asm.GetTypes())
                 {
                     if (argType.Equals(t.Name) || argType.Equals(t.FullName))
                     {
@@ -47,7 +47,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
         {
             // Null, plain object and collection values are skipped; collections are only written
             // through a parent property.
-            Type t = returnObject?.GetType();
+            System.Type t = returnObject?.GetType();
             if (t == null || t == typeof(object) || typeof(IEnumerable).IsAssignableFrom(t))
                 return;
 
@@ -135,7 +135,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
         /// <returns></returns>
         protected object UpdateObjectFromStructure(object returnObject, string structureName, Assembly asm)
         {
-            Type t = returnObject?.GetType();
+            System.Type t = returnObject?.GetType();
             // Only reference types that are not strings or collections are filled in; anything
             // else yields null instead of the object.
             if (t == null || t == typeof(object) || typeof(IEnumerable).IsAssignableFrom(t) || t == typeof(string) || t.IsValueType)
@@ -243,7 +243,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
         /// <param name="arrayProps"></param>
         protected void UpdateDictionaryFromObject(string resultStructure, object returnObject, Dictionary<string, string> arrayProps)
         {
-            Type t = returnObject?.GetType();
+            System.Type t = returnObject?.GetType();
             // Walks the same paths as UpdateStructureFromObject but only records array sizes into
             // arrayProps, keyed by path.
             if (t == null || t == typeof(object) || typeof(IEnumerable).IsAssignableFrom(t) || t == typeof(string) || t.IsValueType)
@@ -344,7 +344,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
             }
         }
 
-        protected Array GetArray(Type arrayType, string arrayPath)
+        protected Array GetArray(System.Type arrayType, string arrayPath)
         {
             // A missing variable yields null rather than an empty array.
             if (!VariableExists(arrayPath))
@@ -362,7 +362,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
             }
             else
             {
-                Type elType = typeof(string);
+                System.Type elType = typeof(string);
                 if (arrayType.IsArray)
                 {
                     // A typed array must have the same rank as the stored variable, or an
@@ -521,7 +521,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
         protected void CreateReturnObject(string resultStructure, object returnObject)
         {
             // Throws when returnObject is null. Primitive results create no structure here.
-            Type t = returnObject.GetType();
+            System.Type t = returnObject.GetType();
             if (ActivityRuntime.IsPrimitive(t)) return;
             else if (typeof(IEnumerable).IsAssignableFrom(t))
             {

@@ -41,11 +41,9 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.AutoMateActions
                 LogSystemMessage(LogType.InfoMessage, logmessage);
 
             }
-            // The level-to-severity mapping is shifted by one step: VERBOSE writes an info entry,
-            // INFORMATIONAL writes a warning.
             if (binder.LoggingLevel == LoggingLevel.INFORMATIONAL)
             {
-                LogSystemMessage(LogType.WarningMessage, logmessage);
+                LogSystemMessage(LogType.InfoMessage, logmessage);
 
             }
             if (binder.LoggingLevel == LoggingLevel.ERROR)

@@ -29,7 +29,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.AutoMateActions
 			bool overwrite = binder.Ovewrite;
 			var fileName = binder.RArchiveFile;
 
-			Log(Resources.R.ActivityRunningBackupAutoMate);
+			Log(AutoMate.Resources.Plugins.Advanced.R.ActivityRunningBackupAutoMate);
 
 			// With overwrite off, an existing archive reports an error, and execution continues
 			// only if the error is muffled.
@@ -38,7 +38,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.AutoMateActions
 				Muffle(
 					() =>
 					{
-						throw new ActivityException(AutomateActionErrors.CouldNotBackupAutoMate, Resources.R.FileAlreadyExist);
+						throw new ActivityException(AutomateActionErrors.CouldNotBackupAutoMate, AutoMate.Resources.Plugins.Advanced.R.FileAlreadyExist);
 					});
 			}
 			try

@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Web;
 using AutoMate.Plugins;
-using AutoMate.Plugins.ActionPlugin.Regex;
 using AutoMate.Plugins.Advanced.Actions;
 using AutoMate.Plugins.Advanced.Activities.BasicScript;
 using AutoMate.Plugins.Advanced.Binders.BasicScript;
@@ -36,7 +35,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.BasicScript
 				}
 				catch
 				{
-					Muffle(() => { throw new ActivityException(AutomateBasicActionErrors.ShowDialog, string.Format(Resources.R.BasicScriptFileDoesNotExist, binder.Filename)); });
+					Muffle(() => { throw new ActivityException(AutomateBasicActionErrors.ShowDialog, string.Format(AutoMate.Resources.Plugins.Advanced.R.BasicScriptFileDoesNotExist, binder.Filename)); });
 				}
 			}
 			string prevPath = string.Empty;

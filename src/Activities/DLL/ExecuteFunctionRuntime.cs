@@ -74,7 +74,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.DLL
                             var argType = ExpandAutoMateString(arg.ArgType);
                             var argValue = ExpandAutoMateString(arg.ArgValue);
 
-                            argsObjectList.Add(Utilities.CreateObject(argType, argValue));
+                            argsObjectList.Add(Actions.Utilities.CreateObject(argType, argValue));
                         }
 
                         callResult = executeFunctionInstance.ExecuteManagedDLLFunction(dllPath, methodName, type, argsObjectList.ToArray());                        
@@ -116,12 +116,12 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.DLL
 
                                     // Primitive types: String, Boolean, Char, Byte, Int16,
                                     // UInt16, Int32, UInt32, Int64, UInt64, Single, Double, Decimal
-                                    if (Utilities.IsPrimitiveType(argType))
+                                    if (Actions.Utilities.IsPrimitiveType(argType))
                                     {
-                                        argsObjectList.Add(Utilities.CreateObject(argType, argValue));
+                                        argsObjectList.Add(Actions.Utilities.CreateObject(argType, argValue));
                                     }
                                     // Primitive Arrays: from String[] to Decimal[]
-                                    else if (Utilities.IsArrayType(argType))
+                                    else if (Actions.Utilities.IsArrayType(argType))
                                     {
                                       //Note that the variation amongst various array types can be large.
                                       // hence, instead of writing code for all these in a brute force manner it has been decided to use functions provided by .net
@@ -129,7 +129,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.DLL
                                       // create an object of that type, then create this array type.
 
                                       // return null, if something fails
-                                      System.Type arrType = Utilities.CreateArrayType(argType);
+                                      System.Type arrType = Actions.Utilities.CreateArrayType(argType);
                                       Array arrayValue = GetArray(arrType, argValue);
                                       if (arrayValue != null) argsObjectList.Add(arrayValue);
                                     }
@@ -264,14 +264,14 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.DLL
                     {
                         var argType = ExpandAutoMateString(arg.ArgType);
                         var argValue = ExpandAutoMateString(arg.ArgValue);
-                        argsObjectList.Add(Utilities.CreateObject(argType, argValue));
-                        argsTypeList.Add(Utilities.CreateType(argType));
+                        argsObjectList.Add(Actions.Utilities.CreateObject(argType, argValue));
+                        argsTypeList.Add(Actions.Utilities.CreateType(argType));
                     }
 
                     // Call executable dll functions outside of main AppDomain
                     // to enable proper function unload from memory and
                     // be able to remove (delete, move)dll file if needed right after plugin starts.
-                    callResult = executeFunctionInstance.ExecuteUnmanagedDLLFunction(dllPath, methodName, argsObjectList.ToArray(), argsTypeList.ToArray(), Utilities.CreateType(returnTypeStr), unloadDll);
+                    callResult = executeFunctionInstance.ExecuteUnmanagedDLLFunction(dllPath, methodName, argsObjectList.ToArray(), argsTypeList.ToArray(), Actions.Utilities.CreateType(returnTypeStr), unloadDll);
                 }
 
                 // The result is returned by value across the domain boundary or from reflection,
@@ -320,7 +320,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.DLL
         private bool IsPrimitiveReturnAndArgumentTypes(string returnType, AmlParam p)
         {
             // A return type of Void counts as primitive for this check.
-            if (!Utilities.IsPrimitiveType(returnType) && !returnType.Equals ("Void", StringComparison.InvariantCultureIgnoreCase))
+            if (!Actions.Utilities.IsPrimitiveType(returnType) && !returnType.Equals ("Void", StringComparison.InvariantCultureIgnoreCase))
                 return false;
 
             // Arguments are read from the raw parameters here, but from binder.ArgumentList during
@@ -331,7 +331,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.DLL
             {
                 var argType = ExpandAutoMateString(arg.ArgType);
 
-                if (!Utilities.IsPrimitiveType(argType))
+                if (!Actions.Utilities.IsPrimitiveType(argType))
                     return false;
             }
 

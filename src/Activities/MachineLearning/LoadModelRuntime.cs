@@ -36,7 +36,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.MachineLearning
             if (Directory.Exists(binder.ModelLocation) && File.Exists(fileLocation) && File.Exists(inputModelLocation) && File.Exists(outputModelLocation))
             {
                 Progress = 20;
-                Type ModelInput, ModelOutput;
+                System.Type ModelInput, ModelOutput;
                 IMachineLearningClient client;
                 try
                 {

@@ -39,7 +39,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.MachineLearning
 					// one unknown name stops the whole step before prediction.
 					if (p_info == null)
 					{
-						throw new ArgumentException(String.Format(Resources.R.ErrorLoadedModelInputsMismatch, prop.Name));
+						throw new ArgumentException(String.Format(AutoMate.Resources.Plugins.Advanced.R.ErrorLoadedModelInputsMismatch, prop.Name));
 					}
 					modelInputValue = ExpandAutoMateString(prop.Value);
 					// Empty expanded values are skipped, so the property keeps the default given
@@ -84,7 +84,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.MachineLearning
 		/// <summary>
 		/// Get the object properties from the token (typeTag Type) and the serialized data (dictionary object)
 		/// </summary>
-		private void GetObjectPropertiesFromCustomType(string structureName, Type typeTag, dynamic dictionary)
+		private void GetObjectPropertiesFromCustomType(string structureName, System.Type typeTag, dynamic dictionary)
 		{
 			// Only class types with properties are walked; value types, strings, object and
 			// collections end the recursion here.

@@ -17,7 +17,6 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
     using AutoMate.Plugins.Advanced.Core;
     using AutoMate.Plugins.Advanced.Actions;
     using AutoMate.Plugins.Advanced.Activities.Type;
-    using AutoMate.Plugins.ExecutionService;
     using AutoMate.Plugins.Runtime;
     using AutoMate.Resources.Plugins.Advanced;
     using AutoMate.Plugins;

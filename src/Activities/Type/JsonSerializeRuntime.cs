@@ -11,7 +11,6 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
     using AutoMate.Plugins.Advanced.Binders.Type;
     using AutoMate.Plugins.Advanced.Core;
     using AutoMate.Plugins.Runtime;
-    using AutoMate.Plugins.Runtime.DataTypes;
     using R = AutoMate.Resources.Plugins.Advanced.R;
 
     /// <summary>

@@ -134,9 +134,9 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
 
                     // Primitive types: String, Boolean, Char, Byte, Int16,
                     // UInt16, Int32, UInt32, Int64, UInt64, Single, Double, Decimal
-                    if (Utilities.IsPrimitiveType(argType))
+                    if (Actions.Utilities.IsPrimitiveType(argType))
                     {
-                        mp.AddParameter(Utilities.CreateObject(argType, argValue));
+                        mp.AddParameter(Actions.Utilities.CreateObject(argType, argValue));
                     }
                     // File
                     else if (argType.Equals("Byte[]"))
@@ -157,7 +157,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
                         }
                     }
                     // Primitive Arrays: from String[] to Decimal[]
-                    else if (Utilities.IsArrayType(argType))
+                    else if (Actions.Utilities.IsArrayType(argType))
                     {
                       //Note that the variation amongst various array types can be large.
                       // hence, instead of writing code for all these in a brute force manner it has been decided to use functions provided by .net
@@ -165,7 +165,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
                       // create an object of that type, then create this array type.
 
                       // return null, if something fails
-                      System.Type arrType = Utilities.CreateArrayType(argType);
+                      System.Type arrType = Actions.Utilities.CreateArrayType(argType);
                       Array arrayValue = GetArray(arrType, argValue);
                       // A value that cannot be turned into an array adds no parameter at all,
                       // which shifts the remaining arguments and can cause a count mismatch.

@@ -1,0 +1,170 @@
+using System.Collections.Generic;
+using AutoMate.Plugins.Advanced.Data;
+using AutoMate.Plugins.Advanced.WebService;
+using AutoMate.Plugins.Runtime;
+
+namespace AutoMate.Plugins.Advanced.Binders.Type
+{
+    public class CreateObjectBinder : Binder
+    {
+        public string TypeName { get; set; }
+        public string RTypeName => RFilter(TypeName, nameof(TypeName));
+        public string ResultStructure { get; set; }
+        public string RResultStructure => RFilter(ResultStructure, nameof(ResultStructure));
+        public bool IsArray { get; set; }
+        public string Rows { get; set; }
+        public int RRows => RFilterInt(Rows, nameof(Rows));
+        public string Columns { get; set; }
+        public int RColumns => RFilterInt(Columns, nameof(Columns));
+        public string Depth { get; set; }
+        public int RDepth => RFilterInt(Depth, nameof(Depth));
+        public List<Property> PropertyList { get; set; } = new List<Property>();
+    }
+
+    public class DefineBinder : Binder
+    {
+        public string CustomType { get; set; }
+        public string RCustomType => RFilter(CustomType, nameof(CustomType));
+        public List<Property> PropertyList { get; set; } = new List<Property>();
+    }
+
+    public enum DerivedMode
+    {
+        Wsdl,
+        Dll
+    }
+
+    public class DerivedBinder : Binder
+    {
+        public DerivedMode Define { get; set; }
+        public string Wsdl { get; set; }
+        public string RWsdl => RFilter(Wsdl, nameof(Wsdl));
+        public string DllPath { get; set; }
+        public string RDllPath => RFilter(DllPath, nameof(DllPath));
+        public AuthMode AuthType { get; set; }
+        public SoapVersion Protocol { get; set; }
+        public bool IgnoreWarnings { get; set; }
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public string Domain { get; set; }
+        public string Certificate { get; set; }
+        public string Passphrase { get; set; }
+    }
+
+    public class JsonAddBinder : Binder
+    {
+        public string JsonObject { get; set; }
+        public string Path { get; set; }
+        public string NewField { get; set; }
+        public string NewValue { get; set; }
+        public bool IsNull { get; set; }
+        public AutoMate.Plugins.Advanced.JsonTypes Type { get; set; }
+    }
+
+    public enum JsonTypes
+    {
+        Array,
+        Boolean,
+        Number,
+        Object,
+        String,
+        Text
+    }
+
+    public enum JsonWhereToAdd
+    {
+        AtTop,
+        AtBottom,
+        AtIndex
+    }
+
+    public class JsonAddToBinder : Binder
+    {
+        public string JsonObject { get; set; }
+        public string RJsonObject => RFilter(JsonObject, nameof(JsonObject));
+        public string JsonPath { get; set; }
+        public JsonWhereToAdd JsonWhereToAdd { get; set; }
+        public string IndexToAdd { get; set; }
+        public int RJsonIndexToAdd => RFilterInt(IndexToAdd, nameof(IndexToAdd));
+        public bool IsNull { get; set; }
+        public string ValueToAdd { get; set; }
+        public JsonTypes JsonTypes { get; set; }
+    }
+
+    public class JsonCreateBinder : Binder
+    {
+        public string JsonObject { get; set; }
+        public string JsonString { get; set; }
+    }
+
+    public class JsonDeleteBinder : Binder
+    {
+        public string JsonObject { get; set; }
+        public string Path { get; set; }
+    }
+
+    public enum JsonDeleteBy
+    {
+        Index,
+        All
+    }
+
+    public class JsonDeleteFromBinder : Binder
+    {
+        public string JsonObject { get; set; }
+        public string RJsonObject => RFilter(JsonObject, nameof(JsonObject));
+        public string JsonPath { get; set; }
+        public JsonDeleteBy JsonDeleteBy { get; set; }
+        public string IndexToDelete { get; set; }
+        public int RJsonIndexToDelete => RFilterInt(IndexToDelete, nameof(IndexToDelete));
+    }
+
+    public class JsonDeserializeBinder : Binder
+    {
+        public string JsonString { get; set; }
+        public string ResultStructure { get; set; }
+        public string RResultStructure => RFilter(ResultStructure, nameof(ResultStructure));
+        public string MaxLength { get; set; } = "2097152";
+        public int RMaxLength => RFilterInt(MaxLength, nameof(MaxLength));
+        public string TypeName { get; set; }
+    }
+
+    /// <summary>The settings of the steps that read a JSON document into a variable.</summary>
+    public abstract class JsonResultBinder : Binder
+    {
+        public string JsonObject { get; set; }
+        public string RJsonObject => RFilter(JsonObject, nameof(JsonObject));
+        public string JsonPath { get; set; }
+        public string ResultVariable { get; set; }
+        public string RResultVariable => RFilter(ResultVariable, nameof(ResultVariable));
+    }
+
+    public class JsonGetBinder : JsonResultBinder
+    {
+        public string Dataset { get; set; }
+    }
+
+    public class JsonGetSizeBinder : JsonResultBinder { }
+
+    public class JsonSerializeBinder : Binder
+    {
+        /// <summary>The variable that gets the JSON text.</summary>
+        public string JsonString { get; set; }
+        public string ResultStructure { get; set; }
+        public string RResultStructure => RFilter(ResultStructure, nameof(ResultStructure));
+        public string MaxLength { get; set; } = "2097152";
+        public int RMaxLength => RFilterInt(MaxLength, nameof(MaxLength));
+        public string TypeName { get; set; }
+        public string RTypeName => RFilter(TypeName, nameof(TypeName));
+        public bool FormattedText { get; set; }
+    }
+
+    public class JsonSetValuesBinder : Binder
+    {
+        public string JsonObject { get; set; }
+        public string RJsonObject => RFilter(JsonObject, nameof(JsonObject));
+        public List<NewValue> PropertyList { get; set; } = new List<NewValue>();
+    }
+
+    public class JsonToTextBinder : JsonResultBinder { }
+}

@@ -1,0 +1,95 @@
+// Stand-in for the host's BASIC script engine: the task's script code is compiled as Visual Basic
+// in memory (global imports System and Microsoft.VisualBasic) and run in this process.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.VisualBasic;
+
+namespace AutoMate.Plugins.Utilities.VBScript
+{
+    public enum ScriptType
+    {
+        VBScript
+    }
+
+    public enum ScriptErrors
+    {
+        CompilationFailed
+    }
+
+    internal class ScriptEngine
+    {
+        private readonly StringBuilder registered = new StringBuilder();
+        private readonly List<MetadataReference> references = new[] { typeof(object), typeof(Uri), typeof(Enumerable), typeof(Microsoft.VisualBasic.Strings) }
+            .Select(t => (MetadataReference)MetadataReference.CreateFromFile(t.Assembly.Location)).ToList();
+        private int compilations;
+
+        /// <summary>Adds module-level code (functions, subs, fields) for the rest of the task.</summary>
+        public void RegisterCode(string code)
+        {
+            registered.AppendLine(code);
+        }
+
+        /// <summary>Adds the code of a file, named relative to the current folder, with or without quotes.</summary>
+        public void RegisterModule(string module)
+        {
+            registered.AppendLine(File.ReadAllText(Path.GetFullPath(module.Trim().Trim('"'))));
+        }
+
+        /// <summary>Adds the assembly that a '#Reference line names, by file or by assembly name.</summary>
+        public void RegisterReference(string line)
+        {
+            string name = line.Trim().Substring("'#Reference".Length).Trim().Trim('"');
+            string path = File.Exists(name) ? Path.GetFullPath(name) : Assembly.Load(name).Location;
+            references.Add(MetadataReference.CreateFromFile(path));
+        }
+
+        /// <summary>Compiles the registered code with this code and runs its Sub Main, if it has one.</summary>
+        public void Run(string code)
+        {
+            Invoke(Compile(code), "Main");
+        }
+
+        /// <summary>The value of a BASIC expression, compiled beside the registered code.</summary>
+        public object Evaluate(string expression)
+        {
+            return Invoke(Compile("Function Evaluate__() As Object\r\nReturn (" + expression + ")\r\nEnd Function"), "Evaluate__");
+        }
+
+        private Assembly Compile(string code)
+        {
+            string source = "Module Script\r\n" + registered + code + "\r\nEnd Module\r\n";
+            var options = new VisualBasicCompilationOptions(OutputKind.DynamicallyLinkedLibrary,
+                globalImports: GlobalImport.Parse("System", "Microsoft.VisualBasic"),
+                optionStrict: OptionStrict.Off, optionExplicit: false, optionInfer: true);
+            var compilation = VisualBasicCompilation.Create("Script" + ++compilations, new[] { VisualBasicSyntaxTree.ParseText(source) }, references, options);
+            using (var image = new MemoryStream())
+            {
+                var result = compilation.Emit(image);
+                if (!result.Success)
+                {
+                    var errors = result.Diagnostics.Where(d => d.Severity == DiagnosticSeverity.Error).Select(d => d.GetMessage());
+                    throw new ActivityException(ScriptErrors.CompilationFailed, "The script does not compile: " + string.Join(" ", errors));
+                }
+                return Assembly.Load(image.ToArray());
+            }
+        }
+
+        private static object Invoke(Assembly assembly, string method)
+        {
+            try
+            {
+                MethodInfo info = assembly.GetType("Script").GetMethod(method, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
+                return info?.Invoke(null, null);
+            }
+            catch (TargetInvocationException e)
+            {
+                throw e.InnerException;
+            }
+        }
+    }
+}

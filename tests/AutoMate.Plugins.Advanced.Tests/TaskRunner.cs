@@ -1,0 +1,46 @@
+using System;
+using System.IO;
+using AutoMate.Plugins.Advanced.Runtime;
+using AutoMate.Plugins.Runtime;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AutoMate.Plugins.Advanced.Tests
+{
+    /// <summary>Runs a task written in a test through the task service, as RunTask does.</summary>
+    public class TaskRunner
+    {
+        public TaskRunner()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), "amtest-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            Service = new TaskService(new AdvancedPluginRuntime());
+        }
+
+        public string Folder { get; }
+        public TaskService Service { get; }
+
+        /// <summary>Writes a file into the test's folder and returns its path.</summary>
+        public string Write(string name, string text)
+        {
+            string path = Path.Combine(Folder, name);
+            File.WriteAllText(path, text);
+            return path;
+        }
+
+        /// <summary>Runs the steps as the task file task.xml of the test's folder.</summary>
+        public TaskInstance Run(string steps)
+        {
+            return Service.Run(Write("task.xml", "<Task>" + steps + "</Task>"));
+        }
+
+        /// <summary>Runs the steps and fails the test with the task's error, if it has one.</summary>
+        public TaskInstance RunOk(string steps)
+        {
+            TaskInstance task = Run(steps);
+            Assert.True(task.Error == null, task.Error?.ToString());
+            return task;
+        }
+    }
+}
