@@ -18,6 +18,11 @@ namespace RunTask
                 return 2;
             }
             var service = new TaskService(new AdvancedPluginRuntime()) { Out = Console.Out };
+            Console.CancelKeyPress += (sender, e) =>
+            {
+                e.Cancel = true;
+                service.Abort();
+            };
             TaskInstance task = service.Run(args[0]);
             foreach (string line in task.Variables.Lines())
                 Console.WriteLine(line);

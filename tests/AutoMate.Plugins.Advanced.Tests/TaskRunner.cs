@@ -1,5 +1,7 @@
 using System;
+using System.CodeDom.Compiler;
 using System.IO;
+using Microsoft.CSharp;
 using AutoMate.Plugins.Advanced.Runtime;
 using AutoMate.Plugins.Runtime;
 using Xunit;
@@ -33,6 +35,29 @@ namespace AutoMate.Plugins.Advanced.Tests
         public TaskInstance Run(string steps)
         {
             return Service.Run(Write("task.xml", "<Task>" + steps + "</Task>"));
+        }
+
+        /// <summary>Runs the steps and checks that the task fails with that step error code.</summary>
+        public TaskInstance RunFails(string steps, Enum errorCode)
+        {
+            TaskInstance task = Run(steps);
+            Assert.Equal(errorCode, Assert.IsType<ActivityException>(task.Error).ErrorCode);
+            return task;
+        }
+
+        /// <summary>Compiles C# code into a DLL of the test's folder and returns its path.</summary>
+        public string CompileDll(string name, string code)
+        {
+            string dll = Path.Combine(Folder, name);
+            var result = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { OutputAssembly = dll }, code);
+            Assert.Empty(result.Errors);
+            return dll;
+        }
+
+        /// <summary>An array variable's upper bound.</summary>
+        public int UpperBound(TaskInstance task, string name)
+        {
+            return ((Array)task.Variables.Get(name)).GetUpperBound(0);
         }
 
         /// <summary>Runs the steps and fails the test with the task's error, if it has one.</summary>

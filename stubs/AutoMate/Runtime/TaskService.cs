@@ -15,6 +15,7 @@ namespace AutoMate.Plugins.Runtime
     public class TaskService
     {
         private readonly object logLock = new object();
+        private readonly List<TaskInstance> running = new List<TaskInstance>();
 
         public TaskService(AmRuntime plugin)
         {
@@ -34,14 +35,19 @@ namespace AutoMate.Plugins.Runtime
         public TaskInstance Run(string taskFile)
         {
             var task = new TaskInstance(this, Path.GetFullPath(taskFile));
+            lock (running)
+                running.Add(task);
             task.Run();
+            lock (running)
+                running.Remove(task);
             return task;
         }
 
-        /// <summary>Aborts the step that is running: the step sees IsTaskAborting and TaskAborting.</summary>
-        public void Abort(TaskInstance task)
+        /// <summary>Aborts the running tasks: their steps see IsTaskAborting and TaskAborting, and no further step runs.</summary>
+        public void Abort()
         {
-            task.Abort();
+            lock (running)
+                running.ForEach(t => t.Abort());
         }
 
         internal void Log(string line)
@@ -55,7 +61,6 @@ namespace AutoMate.Plugins.Runtime
 
         internal void Shutdown(bool endTasks)
         {
-            Log("The task service is shutting down.");
             IsShutDown = true;
         }
 
