@@ -1,6 +1,7 @@
 using System;
 using System.CodeDom.Compiler;
 using System.IO;
+using System.Security;
 using Microsoft.CSharp;
 using AutoMate.Plugins.Advanced.Runtime;
 using AutoMate.Plugins.Runtime;
@@ -35,6 +36,12 @@ namespace AutoMate.Plugins.Advanced.Tests
         public TaskInstance Run(string steps)
         {
             return Service.Run(Write("task.xml", "<Task>" + steps + "</Task>"));
+        }
+
+        /// <summary>Text as the value of an XML attribute, line ends kept.</summary>
+        public static string Attribute(string text)
+        {
+            return SecurityElement.Escape(text).Replace("\r", "&#13;").Replace("\n", "&#10;");
         }
 
         /// <summary>Runs the steps and checks that the task fails with that step error code.</summary>

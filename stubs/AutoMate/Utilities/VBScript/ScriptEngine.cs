@@ -44,8 +44,23 @@ namespace AutoMate.Plugins.Utilities.VBScript
         public void RegisterReference(string line)
         {
             string name = line.Trim().Substring("'#Reference".Length).Trim().Trim('"');
-            string path = File.Exists(name) ? Path.GetFullPath(name) : Assembly.Load(name).Location;
-            references.Add(MetadataReference.CreateFromFile(path));
+            Assembly assembly = File.Exists(name) ? Assembly.LoadFrom(name) : Assembly.Load(name);
+            references.Add(MetadataReference.CreateFromFile(assembly.Location));
+            lock (Referenced)
+                Referenced[assembly.GetName().Name] = assembly;
+        }
+
+        // The referenced assemblies, for the scripts, which are loaded from memory, to find them.
+        private static readonly Dictionary<string, Assembly> Referenced = new Dictionary<string, Assembly>();
+
+        static ScriptEngine()
+        {
+            AppDomain.CurrentDomain.AssemblyResolve += (sender, e) =>
+            {
+                Assembly assembly;
+                lock (Referenced)
+                    return Referenced.TryGetValue(new AssemblyName(e.Name).Name, out assembly) ? assembly : null;
+            };
         }
 
         /// <summary>Compiles the registered code with this code and runs its Sub Main, if it has one.</summary>
