@@ -1,5 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Diagnostics;
 using System.IO;
 using System.Security;
 using Microsoft.CSharp;
@@ -65,6 +66,31 @@ namespace AutoMate.Plugins.Advanced.Tests
         public int UpperBound(TaskInstance task, string name)
         {
             return ((Array)task.Variables.Get(name)).GetUpperBound(0);
+        }
+
+        /// <summary>
+        /// Runs the steps with RunTask in a process of its own and returns the lines it printed. Steps
+        /// that create AppDomains need this: a new domain takes its base folder from the program,
+        /// and the test host's is not the plugin's.
+        /// </summary>
+        public string[] RunProgram(string steps)
+        {
+            string program = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RunTask.exe");
+            string task = Write("task.xml", "<Task>" + steps + "</Task>");
+            bool mono = System.Type.GetType("Mono.Runtime") != null;
+            var start = new ProcessStartInfo(mono ? "mono" : program, (mono ? "\"" + program + "\" " : "") + "\"" + task + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true
+            };
+            using (Process process = Process.Start(start))
+            {
+                var error = process.StandardError.ReadToEndAsync();
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return (output + error.Result).Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            }
         }
 
         /// <summary>Runs the steps and fails the test with the task's error, if it has one.</summary>

@@ -1,0 +1,79 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace AutoMate.Plugins.Advanced.Tests
+{
+    /// <summary>DLL.ExecuteFunction makes an AppDomain for each call, so these tasks run in RunTask.</summary>
+    public class DllTests
+    {
+        private readonly TaskRunner runner = new TaskRunner();
+        private readonly string dll;
+
+        public DllTests()
+        {
+            dll = runner.CompileDll("store.dll", @"namespace Store {
+                public enum Color { Red, Green }
+                public class Order { public string Sku { get; set; } public int Qty { get; set; } }
+                public class Shop {
+                    public int Add(int a, int b) { return a + b; }
+                    public Order Double(Order o) { return new Order { Sku = o.Sku, Qty = o.Qty * 2 }; }
+                    public static string Join(int[] values, Color color) { return string.Join("","", values) + "":"" + color; }
+                } }");
+        }
+
+        private string Call(string method, string returnType, string result, params string[] arguments)
+        {
+            return $"<DLL.ExecuteFunction DllPath='{dll}' Type='Store.Shop' MethodName='{method}' ReturnType='{returnType}' {result}>"
+                + string.Concat(arguments.Select(a => a.Split(' ')).Select(a => $"<Argument ArgType='{a[0]}' ArgValue='{a[1]}'/>")) + "</DLL.ExecuteFunction>";
+        }
+
+        [Fact]
+        public void ExecuteFunctionCallsAManagedMethodWithPrimitives()
+        {
+            Assert.Contains("R = 5", runner.RunProgram(Call("Add", "Int32", "ResultVariable='R'", "Int32 2", "Int32 3")));
+        }
+
+        [Fact]
+        public void ExecuteFunctionPassesAStructureAsAnObjectAndReturnsOneIntoAStructure()
+        {
+            string[] output = runner.RunProgram($@"<Type.Derived Define='Dll' DllPath='{dll}'/>
+                <Type.CreateObject TypeName='Store.Order' ResultStructure='O'><Property Name='O.Sku' Value='x1'/><Property Name='O.Qty' Value='4'/></Type.CreateObject>"
+                + Call("Double", "Store.Order", "ResultStructure='R'", "Store.Order O"));
+
+            Assert.Contains("R.Sku = x1", output);
+            Assert.Contains("R.Qty = 8", output);
+        }
+
+        [Fact]
+        public void ExecuteFunctionPassesAPrimitiveArrayAndAnEnum()
+        {
+            string[] output = runner.RunProgram($@"<Type.Define CustomType='Holder'><Property Name='Values' Type='Int32[]'/></Type.Define>
+                <Type.CreateObject TypeName='Holder' ResultStructure='H'>
+                  <Property Name='H.Values(3)' Value='6'/><Property Name='H.Values(1)' Value='4'/><Property Name='H.Values(2)' Value='5'/>
+                </Type.CreateObject>"
+                + Call("Join", "String", "ResultVariable='R'", "Int32[] H.Values", "Store.Color green"));
+
+            Assert.Contains("R = 4,5,6:Green", output);
+        }
+
+        [Fact]
+        public void ExecuteFunctionCallsANativeFunctionOfTheCLibrary()
+        {
+            string libm = new[] { "/lib", "/usr/lib", "/lib64", "/usr/lib64" }.Where(Directory.Exists)
+                .SelectMany(d => Directory.EnumerateFiles(d, "libm.so.6", SearchOption.AllDirectories)).First();
+
+            string[] output = runner.RunProgram($@"<DLL.ExecuteFunction DllPath='{libm}' MethodName='pow' ReturnType='Double' ResultVariable='R'>
+                <Argument ArgType='Double' ArgValue='2'/><Argument ArgType='Double' ArgValue='10'/></DLL.ExecuteFunction>");
+
+            Assert.Contains("R = 1024", output);
+        }
+
+        [Fact]
+        public void ExecuteFunctionOfAMissingDllOrMethodFails()
+        {
+            Assert.Contains("The task failed: The file /no/such.dll does not exist.", runner.RunProgram("<DLL.ExecuteFunction DllPath='/no/such.dll' Type='Store.Shop' MethodName='Add'/>"));
+            Assert.Contains("The task failed: The method Triple was not found.", runner.RunProgram(Call("Triple", "Store.Order", "ResultStructure='R'")));
+        }
+    }
+}
