@@ -15,10 +15,17 @@ namespace AutoMate.Plugins.Advanced.Tests
     /// <summary>Runs a task written in a test through the task service, as RunTask does.</summary>
     public class TaskRunner
     {
+        /// <summary>The folder of this test run's files, deleted when the tests end.</summary>
+        public static readonly string Root = Path.Combine(Path.GetTempPath(), "amtest-" + Guid.NewGuid().ToString("N"));
+
+        static TaskRunner()
+        {
+            AppDomain.CurrentDomain.DomainUnload += (sender, e) => Directory.Delete(Root, true);
+        }
+
         public TaskRunner()
         {
-            Folder = Path.Combine(Path.GetTempPath(), "amtest-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Folder);
+            Folder = Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
             Service = new TaskService(new AdvancedPluginRuntime());
         }
 
