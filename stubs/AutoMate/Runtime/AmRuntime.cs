@@ -49,11 +49,16 @@ namespace AutoMate.Plugins.Runtime
             if (activityType == null)
                 throw new AutoMateException(string.Format("Unknown step {0}.", name));
             System.Type runtimeType = Types.FirstOrDefault(t => t.GetCustomAttributes<ActivityRuntimeAttribute>(false).Any(a => a.Executes == activityType));
-            if (runtimeType == null)
-                throw new AutoMateException(string.Format("The runtime of step {0} can't be loaded here. {1}", name, loadErrors));
+            ActivityRuntime runtime;
+            try
+            {
+                runtime = (ActivityRuntime)Create(runtimeType ?? throw new TypeLoadException(loadErrors));
+            }
+            catch (TypeLoadException e)
+            {
+                throw new AutoMateException(string.Format("The runtime of step {0} can't be loaded here: {1}", name, e.Message));
+            }
             System.Type binderType = activityType.Assembly.GetType(activityType.Namespace.Replace(".Activities.", ".Binders.") + "." + activity + "Binder");
-
-            var runtime = (ActivityRuntime)Create(runtimeType);
             runtime.Task = task;
             runtime.Action = "am" + group.ToLowerInvariant();
             runtime.ContinueOnError = string.Equals((string)step.Attribute("OnError"), "continue", StringComparison.OrdinalIgnoreCase);
