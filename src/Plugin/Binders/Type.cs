@@ -78,11 +78,16 @@ namespace AutoMate.Plugins.Advanced.Binders.Type
         AtIndex
     }
 
-    public class JsonAddToBinder : Binder
+    /// <summary>The settings of the steps that work on a part of a JSON document held in a session.</summary>
+    public abstract class JsonPathBinder : Binder
     {
         public string JsonObject { get; set; }
         public string RJsonObject => RFilter(JsonObject, nameof(JsonObject));
         public string JsonPath { get; set; }
+    }
+
+    public class JsonAddToBinder : JsonPathBinder
+    {
         public JsonWhereToAdd JsonWhereToAdd { get; set; }
         public string IndexToAdd { get; set; }
         public int RJsonIndexToAdd => RFilterInt(IndexToAdd, nameof(IndexToAdd));
@@ -109,11 +114,8 @@ namespace AutoMate.Plugins.Advanced.Binders.Type
         All
     }
 
-    public class JsonDeleteFromBinder : Binder
+    public class JsonDeleteFromBinder : JsonPathBinder
     {
-        public string JsonObject { get; set; }
-        public string RJsonObject => RFilter(JsonObject, nameof(JsonObject));
-        public string JsonPath { get; set; }
         public JsonDeleteBy JsonDeleteBy { get; set; }
         public string IndexToDelete { get; set; }
         public int RJsonIndexToDelete => RFilterInt(IndexToDelete, nameof(IndexToDelete));
@@ -130,11 +132,8 @@ namespace AutoMate.Plugins.Advanced.Binders.Type
     }
 
     /// <summary>The settings of the steps that read a JSON document into a variable.</summary>
-    public abstract class JsonResultBinder : Binder
+    public abstract class JsonResultBinder : JsonPathBinder
     {
-        public string JsonObject { get; set; }
-        public string RJsonObject => RFilter(JsonObject, nameof(JsonObject));
-        public string JsonPath { get; set; }
         public string ResultVariable { get; set; }
         public string RResultVariable => RFilter(ResultVariable, nameof(ResultVariable));
     }
