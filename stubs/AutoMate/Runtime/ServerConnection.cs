@@ -57,7 +57,8 @@ namespace AutoMate.Plugins.Runtime
             {
                 pending.Enqueue(() =>
                 {
-                    ManagedTask managed = Find(request.ID, request.Password);
+                    ManagedTask managed = task.Service.FindManagedTaskOrFail(task.Folder, request.ID);
+                    managed.CheckPassword(request.Password);
                     managed.Enabled = enable;
                     task.Service.Log(string.Format("Server: task {0} {1}", managed.Name, enable ? "enabled" : "disabled"));
                 });
@@ -68,7 +69,7 @@ namespace AutoMate.Plugins.Runtime
         {
             pending.Enqueue(() =>
             {
-                ManagedTask managed = Find(taskId, password);
+                ManagedTask managed = task.Service.FindManagedTaskOrFail(task.Folder, taskId);
                 task.Service.Log("Server: running task " + managed.Name);
                 task.Service.RunSubtask(managed, password);
             });
@@ -90,16 +91,6 @@ namespace AutoMate.Plugins.Runtime
                     throw;
                 }
             }
-        }
-
-        private ManagedTask Find(string id, string password)
-        {
-            ManagedTask managed = task.Service.FindManagedTask(task.Folder, id);
-            if (managed == null)
-                throw new AutoMateException(string.Format("Server: there is no managed task {0}.", id));
-            if (!string.IsNullOrEmpty(managed.Password) && managed.Password != password)
-                throw new AutoMateException(string.Format("Server: the password of task {0} is wrong.", managed.Name));
-            return managed;
         }
     }
 }

@@ -94,8 +94,7 @@ namespace AutoMate.Plugins.Runtime
         {
             if (!task.Enabled)
                 throw new AutoMateException(string.Format("The task {0} is disabled.", task.Name));
-            if (!string.IsNullOrEmpty(task.Password) && task.Password != password)
-                throw new AutoMateException(string.Format("The password of task {0} is wrong.", task.Name));
+            task.CheckPassword(password);
             Log("Starting task " + task.Name);
             TaskInstance run = Run(task.File);
             if (run.Error != null)
@@ -126,6 +125,12 @@ namespace AutoMate.Plugins.Runtime
         public bool IsTask => document?.Root?.Name == "Task";
         public string Id => (string)document.Root.Attribute("Id") ?? Name;
         public string Password => (string)document.Root.Attribute("Password");
+
+        public void CheckPassword(string password)
+        {
+            if (!string.IsNullOrEmpty(Password) && Password != password)
+                throw new AutoMateException(string.Format("The password of task {0} is wrong.", Name));
+        }
 
         public bool Enabled
         {
