@@ -14,14 +14,15 @@ namespace AutoMate.Plugins.Advanced.Tests
         }
 
         [Fact]
-        public void ExecuteRegistersTheFunctionsAndRunsMainWithItsPrivateSubs()
+        public void ExecuteRegistersTheFunctionsAndRunsMainWithItsPrivateSubsOverTheTasksVariables()
         {
-            string output = Path.Combine(runner.Folder, "out.txt");
-            runner.RunOk(Script("Function Twice(n)\r\n  Twice = n * 2\r\nEnd Function\r\n"
+            var task = runner.RunOk("<TaskActions.CallFunction FunctionName='21' ResultVariable='Given'/>"
+                + "<TaskActions.CallFunction FunctionName='0' ResultVariable='Result'/>"
+                + Script("Function Twice(n)\r\n  Twice = n * 2\r\nEnd Function\r\n"
                 + "Private Function Label(v)\r\n  Label = \"v=\" & v\r\nEnd Function\r\n"
-                + $"Sub Main\r\n  System.IO.File.WriteAllText(\"{output}\", Label(Twice(21)))\r\nEnd Sub"));
+                + "Sub Main\r\n  Result = Label(Twice(Given))\r\nEnd Sub"));
 
-            Assert.Equal("v=42", File.ReadAllText(output));
+            Assert.Equal("v=42", task.Variables.Get("Result"));
         }
 
         [Fact]
@@ -38,11 +39,14 @@ namespace AutoMate.Plugins.Advanced.Tests
         }
 
         [Fact]
-        public void ExecuteOfAMissingScriptFileFails()
+        public void ExecuteOfAMissingScriptFileFailsUnlessErrorsContinue()
         {
             var task = runner.RunFails("<BasicScript.Execute Filename='/no/such.bas'/>", AutomateBasicActionErrors.ShowDialog);
-
             Assert.Equal("The script file /no/such.bas does not exist.", task.Error.Message);
+
+            runner.RunOk("<BasicScript.Execute Filename='/no/such.bas' OnError='continue'/>"
+                + "<AutoMateActions.WriteToLog Log='went on' LoggingLevel='VERBOSE'/>");
+            Assert.Contains("[System InfoMessage] went on", runner.Service.LogLines);
         }
 
         [Fact]

@@ -36,6 +36,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.BasicScript
 				catch
 				{
 					Muffle(() => { throw new ActivityException(AutomateBasicActionErrors.ShowDialog, string.Format(AutoMate.Resources.Plugins.Advanced.R.BasicScriptFileDoesNotExist, binder.Filename)); });
+					return;
 				}
 			}
 			string prevPath = string.Empty;

@@ -157,7 +157,7 @@ namespace AutoMate.Plugins.Runtime
         {
             Service = service;
             File = file;
-            Script = new ScriptEngine();
+            Script = new ScriptEngine(Variables);
         }
 
         public TaskService Service { get; }

@@ -20,6 +20,9 @@ namespace AutoMate.Plugins.Runtime
         // The number of records of each structure declared with rows.
         private readonly Dictionary<string, int> rows = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
 
+        /// <summary>The names of the variables, arrays and members.</summary>
+        public IEnumerable<string> Names => values.Keys;
+
         public bool Exists(string name)
         {
             object value;
