@@ -10,6 +10,7 @@ namespace RunTask
     /// </summary>
     public static class Program
     {
+        [STAThread]
         public static int Main(string[] args)
         {
             if (args.Length != 1)

@@ -93,6 +93,15 @@ namespace AutoMate.Plugins.Advanced.Tests
         }
 
         [Fact]
+        public void JsonDeserializeMakesRecordsOfATopLevelArray()
+        {
+            var task = runner.RunOk(@"<Type.JsonDeserialize ResultStructure='C' JsonString='[{""city"":""Lima"",""n"":3},{""city"":""Quito"",""n"":9}]'/>");
+
+            Assert.Equal("Lima", task.Variables.Get("C(0).city"));
+            Assert.Equal("9", task.Variables.Get("C(1).n"));
+        }
+
+        [Fact]
         public void JsonDeserializeOfTextThatIsNotJsonFails()
         {
             var task = runner.RunFails("<Type.JsonDeserialize ResultStructure='S' JsonString='{a b}'/>", AdvancedErrors.JsonDeserializeFailed);

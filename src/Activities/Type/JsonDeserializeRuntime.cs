@@ -39,7 +39,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                 strJson = strJson.Replace("__type", "type__");
                 string customTypeName;
                 AutoMateType derivedType;
-                dynamic dynObj = serializer.Deserialize<object>(strJson);
+                dynamic dynObj = serializer.DeserializeObject(strJson);
                 Dictionary<string, object> dictObjects = null;
                 if (string.IsNullOrEmpty(binder.TypeName))
                 {
