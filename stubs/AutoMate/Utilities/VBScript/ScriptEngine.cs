@@ -90,9 +90,11 @@ namespace AutoMate.Plugins.Utilities.VBScript
         // module-level variables of the script: set from the task before it runs, given back after.
         private object Invoke(string code, string method)
         {
-            var declared = new HashSet<string>(Compilation(registered + code).GetTypeByMetadataName("Script").MemberNames, StringComparer.OrdinalIgnoreCase);
+            VisualBasicCompilation compilation = Compilation("Module Script\r\n" + registered + code + "\r\nEnd Module\r\n");
+            var declared = new HashSet<string>(compilation.GetTypeByMetadataName("Script").MemberNames, StringComparer.OrdinalIgnoreCase);
             string[] shared = variables.Names.Where(n => PlainName.IsMatch(n) && !declared.Contains(n)).ToArray();
-            System.Type script = Compile(registered + code + string.Concat(shared.Select(n => "\r\nPublic [" + n + "] As Object"))).GetType("Script");
+            string fields = "Partial Module Script\r\n" + string.Concat(shared.Select(n => "Public [" + n + "] As Object\r\n")) + "End Module\r\n";
+            System.Type script = Compile(compilation.AddSyntaxTrees(VisualBasicSyntaxTree.ParseText(fields))).GetType("Script");
             foreach (string name in shared)
                 script.GetField(name).SetValue(null, variables.Get(name));
             try
@@ -111,20 +113,19 @@ namespace AutoMate.Plugins.Utilities.VBScript
             }
         }
 
-        private VisualBasicCompilation Compilation(string code)
+        private VisualBasicCompilation Compilation(string source)
         {
-            string source = "Module Script\r\n" + code + "\r\nEnd Module\r\n";
             var options = new VisualBasicCompilationOptions(OutputKind.DynamicallyLinkedLibrary,
                 globalImports: GlobalImport.Parse("System", "Microsoft.VisualBasic"),
                 optionStrict: OptionStrict.Off, optionExplicit: false, optionInfer: true);
             return VisualBasicCompilation.Create("Script" + ++compilations, new[] { VisualBasicSyntaxTree.ParseText(source) }, references, options);
         }
 
-        private Assembly Compile(string code)
+        private static Assembly Compile(VisualBasicCompilation compilation)
         {
             using (var image = new MemoryStream())
             {
-                var result = Compilation(code).Emit(image);
+                var result = compilation.Emit(image);
                 if (!result.Success)
                 {
                     var errors = result.Diagnostics.Where(d => d.Severity == DiagnosticSeverity.Error).Select(d => d.GetMessage());
