@@ -141,7 +141,8 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
             if (t == null || t == typeof(object) || typeof(IEnumerable).IsAssignableFrom(t) || t == typeof(string) || t.IsValueType)
                 return null;
 
-            foreach (PropertyInfo pInfo in t.GetProperties())
+            // Properties without a setter, such as computed ones, are left as they are.
+            foreach (PropertyInfo pInfo in t.GetProperties().Where(p => p.CanWrite))
             {
                 if (ActivityRuntime.IsPrimitive(pInfo.PropertyType))
                 {
@@ -205,7 +206,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
                             {
                                 // Only list types that can be constructed and implement IList are
                                 // filled; others stay unset.
-                                IList list = Activator.CreateInstance(pInfo.PropertyType) as IList;
+                                IList list = pInfo.PropertyType.IsAbstract ? null : Activator.CreateInstance(pInfo.PropertyType) as IList;
                                 Array ary = GetArray(pInfo.PropertyType, structureName + "." + pInfo.Name);
                                 if (list != null && ary != null)
                                 {
@@ -334,9 +335,11 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
                 }
                 string oldDimString;
                 dict.TryGetValue(arrayPath, out oldDimString);
-                // The entry is replaced only when the new text sorts after the old one. This is a
-                // string order, so "(9)" beats "(10)", and equal text leaves the entry as it is.
-                if (string.Compare(newDimString, oldDimString) > 0)
+                // The entry keeps the larger size in each dimension, so "(10)" replaces "(9)", and
+                // equal sizes leave the entry as it is.
+                if (oldDimString != null && newDimString.Length > 0)
+                    newDimString = "(" + string.Join(",", newDimString.Trim('(', ')').Split(',').Zip(oldDimString.Trim('(', ')').Split(','), (n, o) => Math.Max(int.Parse(n), int.Parse(o)))) + ")";
+                if (newDimString != oldDimString)
                 {
                     if (dict.ContainsKey(arrayPath)) dict.Remove(arrayPath);
                     dict.Add(arrayPath, newDimString);

@@ -14,8 +14,10 @@ namespace AutoMate.Plugins.Advanced.Tests
         {
             dll = runner.CompileDll("store.dll", @"namespace Store {
                 public enum Color { Red, Green }
-                public class Order { public string Sku { get; set; } public int Qty { get; set; } }
+                public class Order { public string Sku { get; set; } public int Qty { get; set; }
+                    public System.Collections.Generic.IList<int> Codes { get; set; } public int Total { get { return Qty * 2; } } }
                 public class Shop {
+                    public int Copies(Color c) { int n = 0; foreach (var a in System.AppDomain.CurrentDomain.GetAssemblies()) if (a.GetName().Name == ""store"") n++; return n; }
                     public int Add(int a, int b) { return a + b; }
                     public Order Double(Order o) { return new Order { Sku = o.Sku, Qty = o.Qty * 2 }; }
                     public static string Join(int[] values, Color color) { return string.Join("","", values) + "":"" + color; }
@@ -39,10 +41,30 @@ namespace AutoMate.Plugins.Advanced.Tests
         {
             string[] output = runner.RunProgram($@"<Type.Derived Define='Dll' DllPath='{dll}'/>
                 <Type.CreateObject TypeName='Store.Order' ResultStructure='O'><Property Name='O.Sku' Value='x1'/><Property Name='O.Qty' Value='4'/></Type.CreateObject>"
-                + Call("Double", "Store.Order", "ResultStructure='R'", "Store.Order O"));
+                + Call("Double", "Store.Order", "ResultStructure='R'", "Store.Order O") + Call("Double", "Store.Order", "ResultStructure='R2'", "Store.Order R"));
 
             Assert.Contains("R.Sku = x1", output);
             Assert.Contains("R.Qty = 8", output);
+            Assert.Contains("R2.Qty = 16", output);
+        }
+
+        [Fact]
+        public void ExecuteFunctionLoadsADllOnceAndResolvesItsDependenciesBesideIt()
+        {
+            string[] dlls = new[] { "x", "y" }.Select(folder =>
+            {
+                Directory.CreateDirectory(Path.Combine(runner.Folder, folder));
+                string dep = runner.CompileDll(folder + "/dep.dll", $"public static class Dep {{ public static string Name() {{ return \"{folder}\"; }} }}");
+                return runner.CompileDll(folder + "/named.dll", "public enum Color { Red } public class Named { public string Hello(Color c) { return \"hi\"; } public string Name(Color c) { return Dep.Name(); } }", dep);
+            }).ToArray();
+            string Named(string path, string method) => $"<DLL.ExecuteFunction DllPath='{path}' Type='Named' MethodName='{method}' ReturnType='String' ResultVariable='{method}'><Argument ArgType='Color' ArgValue='Red'/></DLL.ExecuteFunction>";
+
+            // x/dep.dll is not loaded by Hello, so Name must find the dep.dll beside y/named.dll.
+            string[] output = runner.RunProgram(Named(dlls[0], "Hello") + Named(dlls[1], "Name")
+                + Call("Copies", "Int32", "ResultVariable='C1'", "Store.Color red") + Call("Copies", "Int32", "ResultVariable='C2'", "Store.Color red"));
+
+            Assert.Contains("Name = y", output);
+            Assert.Contains("C2 = 1", output);
         }
 
         [Fact]

@@ -9,6 +9,9 @@ namespace AutoMate.Plugins.Advanced.Tests
 
         private const string Doc = @"<Type.JsonCreate JsonObject='doc' JsonString='{""a"":1,""list"":[1,2,3],""inner"":{""b"":true}}'/>";
 
+        /// <summary>Sets the variable D to the document's name.</summary>
+        private const string DocName = @"<TaskActions.CallFunction FunctionName='""doc""' ResultVariable='D'/>";
+
         private string Text(string steps)
         {
             return (string)runner.RunOk(steps + "<Type.JsonToText JsonObject='doc' ResultVariable='T'/>").Variables.Get("T");
@@ -32,9 +35,10 @@ namespace AutoMate.Plugins.Advanced.Tests
                 <Type.JsonAdd JsonObject='doc' NewField='o' NewValue='{""k"":""v""}' Type='objectString'/>
                 <Type.JsonAdd JsonObject='doc' NewField='copy' NewValue='other' Type='objectName'/>
                 <Type.JsonAdd JsonObject='doc' NewField='z' IsNull='true'/>
-                <Type.JsonAdd JsonObject='doc' Path='inner' NewField='deep' NewValue='d' Type='string'/>");
+                <Type.JsonAdd JsonObject='doc' Path='inner' NewField='deep' NewValue='d' Type='string'/>" + DocName
+                + "<Type.JsonAdd JsonObject='%D%' NewField='big' NewValue='123456789' Type='numeric'/>");
 
-            Assert.Equal(@"{""a"":1,""list"":[1,2,3],""inner"":{""b"":true,""deep"":""d""},""s"":""hi"",""n"":2.5,""t"":true,""arr"":[1,""x""],""o"":{""k"":""v""},""copy"":{""c"":3},""z"":null}", text);
+            Assert.Equal(@"{""a"":1,""list"":[1,2,3],""inner"":{""b"":true,""deep"":""d""},""s"":""hi"",""n"":2.5,""t"":true,""arr"":[1,""x""],""o"":{""k"":""v""},""copy"":{""c"":3},""z"":null,""big"":123456789}", text);
         }
 
         [Fact]
@@ -50,15 +54,17 @@ namespace AutoMate.Plugins.Advanced.Tests
         {
             string text = Text(Doc + @"<Type.JsonAddTo JsonObject='doc' JsonPath='list' JsonWhereToAdd='AtTop' ValueToAdd='top' JsonTypes='Text'/>
                 <Type.JsonAddTo JsonObject='doc' JsonPath='list' JsonWhereToAdd='AtBottom' ValueToAdd='false' JsonTypes='Boolean'/>
-                <Type.JsonAddTo JsonObject='doc' JsonPath='list' JsonWhereToAdd='AtIndex' IndexToAdd='2' ValueToAdd='{""k"":1}' JsonTypes='String'/>");
+                <Type.JsonAddTo JsonObject='doc' JsonPath='list' JsonWhereToAdd='AtIndex' IndexToAdd='2' ValueToAdd='{""k"":1}' JsonTypes='String'/>
+                <Type.JsonAddTo JsonObject='doc' JsonPath='list' JsonWhereToAdd='AtBottom' ValueToAdd='123456789' JsonTypes='Number'/>");
 
-            Assert.Equal(@"{""a"":1,""list"":[""top"",1,{""k"":1},2,3,false],""inner"":{""b"":true}}", text);
+            Assert.Equal(@"{""a"":1,""list"":[""top"",1,{""k"":1},2,3,false,123456789],""inner"":{""b"":true}}", text);
         }
 
         [Fact]
         public void JsonDeleteRemovesAField()
         {
             Assert.Equal(@"{""a"":1,""list"":[1,2,3]}", Text(Doc + "<Type.JsonDelete JsonObject='doc' Path='inner'/>"));
+            Assert.Equal(@"{""list"":[1,2,3],""inner"":{""b"":true}}", Text(Doc + DocName + "<Type.JsonDelete JsonObject='%D%' Path='a'/>"));
         }
 
         [Fact]

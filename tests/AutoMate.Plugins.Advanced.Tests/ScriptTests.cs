@@ -39,6 +39,28 @@ namespace AutoMate.Plugins.Advanced.Tests
         }
 
         [Fact]
+        public void ExecuteOfAScriptFileNamedWithoutAFolderRunsAndAFailingScriptLeavesTheWorkingFolderAsItWas()
+        {
+            string previous = Directory.GetCurrentDirectory();
+            runner.Write("touch.bas", "Sub Main\r\n  System.IO.File.WriteAllText(\"here.txt\", \"x\")\r\nEnd Sub");
+            string failing = Path.Combine(Directory.CreateDirectory(Path.Combine(runner.Folder, "sub")).FullName, "fails.bas");
+            File.WriteAllText(failing, "Sub Main\r\n  Throw New Exception(\"stop\")\r\nEnd Sub");
+            Directory.SetCurrentDirectory(runner.Folder);
+            try
+            {
+                runner.RunOk("<BasicScript.Execute Filename='touch.bas'/>");
+                Assert.True(File.Exists(Path.Combine(runner.Folder, "here.txt")));
+
+                Assert.NotNull(runner.Run($"<BasicScript.Execute Filename='{failing}'/>").Error);
+                Assert.Equal(runner.Folder, Directory.GetCurrentDirectory());
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(previous);
+            }
+        }
+
+        [Fact]
         public void ExecuteOfAMissingScriptFileFailsUnlessErrorsContinue()
         {
             var task = runner.RunFails("<BasicScript.Execute Filename='/no/such.bas'/>", AutomateBasicActionErrors.ShowDialog);

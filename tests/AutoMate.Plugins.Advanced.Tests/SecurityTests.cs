@@ -37,6 +37,7 @@ namespace AutoMate.Plugins.Advanced.Tests
         public void GeneratePasswordWithNothingToDrawFromFails()
         {
             runner.RunFails("<Security.GeneratePassword ResultVariable='P' PwdGenMode='CharacterSet' Length='8'/>", AdvancedErrors.SecurityGeneratePasswordFailed);
+            runner.RunFails("<Security.GeneratePassword ResultVariable='P' PwdGenMode='CharacterSet' Length='0' bDigits='true'/>", AdvancedErrors.SecurityGeneratePasswordFailed);
         }
 
         [Fact]

@@ -60,11 +60,11 @@ namespace AutoMate.Plugins.Advanced.Tests
             return task;
         }
 
-        /// <summary>Compiles C# code into a DLL of the test's folder and returns its path.</summary>
-        public string CompileDll(string name, string code)
+        /// <summary>Compiles C# code, with the DLLs it references, into a DLL of the test's folder and returns its path.</summary>
+        public string CompileDll(string name, string code, params string[] references)
         {
             string dll = Path.Combine(Folder, name);
-            var result = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { OutputAssembly = dll }, code);
+            var result = new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters(references) { OutputAssembly = dll }, code);
             Assert.Empty(result.Errors);
             return dll;
         }

@@ -1,3 +1,5 @@
+using System;
+using System.Threading.Tasks;
 using AutoMate.Plugins.Advanced.Actions;
 using Xunit;
 
@@ -109,6 +111,15 @@ namespace AutoMate.Plugins.Advanced.Tests
         }
 
         [Fact]
+        public void JsonDeserializeOfAnObjectNestedUnderItsOwnKeyFailsInsteadOfHanging()
+        {
+            var run = Task.Run(() => runner.Run(@"<Type.JsonDeserialize ResultStructure='S' JsonString='{""node"":{""name"":""a"",""node"":{""name"":""b""}}}'/>"));
+
+            Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "the step did not end");
+            Assert.Equal(AdvancedErrors.JsonDeserializeFailed, Assert.IsType<ActivityException>(run.Result.Error).ErrorCode);
+        }
+
+        [Fact]
         public void JsonSerializeWritesAStructureAsJson()
         {
             var task = runner.RunOk(DefinePerson + @"<Type.CreateObject TypeName='Person' ResultStructure='P'>
@@ -130,6 +141,21 @@ namespace AutoMate.Plugins.Advanced.Tests
 
             Assert.Equal(@"[{""City"":""Oslo""},{""City"":""Rome""}]", task.Variables.Get("J"));
             Assert.Equal("[\r\n\t{\r\n\t\t\"City\":\t\"Oslo\"\r\n\t},\r\n\t{\r\n\t\t\"City\":\t\"Rome\"\r\n\t}\r\n]", task.Variables.Get("F"));
+        }
+
+        [Fact]
+        public void JsonSerializeOfATypeHoldingItsOwnTypeEndsWhereTheStructureEndsAndSkipsReadOnlyProperties()
+        {
+            string dll = runner.CompileDll("tree.dll", @"namespace Tree { public class Node {
+                public string Name { get; set; } public Node Next { get; set; } public Node[] Children { get; set; }
+                public int Size { get { return 1; } } } }");
+
+            var task = runner.RunOk($@"<Type.Derived Define='Dll' DllPath='{dll}'/>
+                <TaskActions.CallFunction FunctionName='""root""' ResultVariable='N.Name'/><TaskActions.CallFunction FunctionName='""next""' ResultVariable='N.Next.Name'/>
+                <TaskActions.CallFunction FunctionName='5' ResultVariable='N.Size'/>
+                <Type.JsonSerialize ResultStructure='N' TypeName='Tree.Node' JsonString='J'/>");
+
+            Assert.Equal(@"{""Name"":""root"",""Next"":{""Name"":""next"",""Next"":null,""Children"":[],""Size"":1},""Children"":[],""Size"":1}", task.Variables.Get("J"));
         }
     }
 }

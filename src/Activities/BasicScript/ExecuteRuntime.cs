@@ -44,104 +44,110 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.BasicScript
 			if (!string.IsNullOrEmpty(binder.Filename))
 			{
                	      // The working directory moves to the script's folder so relative paths
-               	      // inside the script resolve there; it is restored only after execution
-               	      // completes, so an exception leaves it changed.
+               	      // inside the script resolve there; it is restored when the step ends, also
+               	      // when the script fails.
                	      prevPath = Directory.GetCurrentDirectory();
-				string path = Path.GetDirectoryName(binder.Filename);
+				string path = Path.GetDirectoryName(Path.GetFullPath(binder.Filename));
 				Directory.SetCurrentDirectory(path);
 			}
 
-			if (binder.ScriptType == ScriptType.VBScript)
+			try
 			{
-				script = script.Trim();
-			}
-
-			// Only CRLF line endings split lines; LF-only text stays a single line.
-			string[] lines = script.Split(new string[] { "\r\n" }, StringSplitOptions.None);
-
-			bool isRegisterMethod = false;
-			bool isRegisterVariable = false;
-			bool isMainSub = false;
-
-			StringBuilder mainSubScript = new StringBuilder();
-
-			StringBuilder registeredMethods = new StringBuilder();
-
-			for (int i = 0; i < lines.Length; i++)
-			{
-				// Matching is done on an upper-cased, trimmed copy, while the untouched original
-				// line is what gets appended.
-				string line = lines[i].ToUpper().Trim();
-
-				if (!isRegisterMethod)
+				if (binder.ScriptType == ScriptType.VBScript)
 				{
-					// Everything from Sub Main to its End Sub is collected as the body that is
-					// executed.
-					if (line.IndexOf("SUB MAIN") == 0 || line.IndexOf("PUBLIC SUB MAIN") == 0)
-					{
-						mainSubScript.AppendLine(lines[i]);
-
-						isRegisterMethod = true;
-						isMainSub = true;
-						continue;
-					}
-					// Private subs and functions go with the executed body, not with the
-					// registered methods.
-					if (line.IndexOf("PRIVATE SUB") == 0 || line.IndexOf("PRIVATE FUNC") == 0)
-					{
-						isRegisterVariable = true;
-						mainSubScript.AppendLine(lines[i]);
-
-						continue;
-					}
-					if ((line.IndexOf("END SUB") == 0 || line.IndexOf("END FUNC") == 0) && isRegisterVariable)
-					{
-						isRegisterVariable = false;
-						mainSubScript.AppendLine(lines[i]);
-						continue;
-					}
-					if (!isRegisterVariable)
-					{
-						if (line.IndexOf("'#REFERENCE") == 0)
-						{
-							RegisterVBAReference(lines[i]);
-						}
-						else if (line.IndexOf("'#USES") == 0)
-						{
-							string usesLine = lines[i].Trim();
-							// Seven characters skip the "'#USES " prefix, leaving the module name.
-							RegisterCLSModule(usesLine.Substring(7, usesLine.Length - 7));
-						}
-						else
-						{
-							// Remaining top-level lines are registered as shared script methods.
-							registeredMethods.AppendLine(lines[i]);
-						}
-					}
-					else { mainSubScript.AppendLine(lines[i]); }
+					script = script.Trim();
 				}
-				else
+
+				// Only CRLF line endings split lines; LF-only text stays a single line.
+				string[] lines = script.Split(new string[] { "\r\n" }, StringSplitOptions.None);
+
+				bool isRegisterMethod = false;
+				bool isRegisterVariable = false;
+				bool isMainSub = false;
+
+				StringBuilder mainSubScript = new StringBuilder();
+
+				StringBuilder registeredMethods = new StringBuilder();
+
+				for (int i = 0; i < lines.Length; i++)
 				{
-					mainSubScript.AppendLine(lines[i]);
+					// Matching is done on an upper-cased, trimmed copy, while the untouched original
+					// line is what gets appended.
+					string line = lines[i].ToUpper().Trim();
 
-					if (line.IndexOf("END SUB") == 0)
+					if (!isRegisterMethod)
 					{
-						isRegisterMethod = false;
+						// Everything from Sub Main to its End Sub is collected as the body that is
+						// executed.
+						if (line.IndexOf("SUB MAIN") == 0 || line.IndexOf("PUBLIC SUB MAIN") == 0)
+						{
+							mainSubScript.AppendLine(lines[i]);
 
+							isRegisterMethod = true;
+							isMainSub = true;
+							continue;
+						}
+						// Private subs and functions go with the executed body, not with the
+						// registered methods.
+						if (line.IndexOf("PRIVATE SUB") == 0 || line.IndexOf("PRIVATE FUNC") == 0)
+						{
+							isRegisterVariable = true;
+							mainSubScript.AppendLine(lines[i]);
+
+							continue;
+						}
+						if ((line.IndexOf("END SUB") == 0 || line.IndexOf("END FUNC") == 0) && isRegisterVariable)
+						{
+							isRegisterVariable = false;
+							mainSubScript.AppendLine(lines[i]);
+							continue;
+						}
+						if (!isRegisterVariable)
+						{
+							if (line.IndexOf("'#REFERENCE") == 0)
+							{
+								RegisterVBAReference(lines[i]);
+							}
+							else if (line.IndexOf("'#USES") == 0 && line.Length > 7)
+							{
+								string usesLine = lines[i].Trim();
+								// Seven characters skip the "'#USES " prefix, leaving the module name.
+								RegisterCLSModule(usesLine.Substring(7, usesLine.Length - 7));
+							}
+							else
+							{
+								// Remaining top-level lines are registered as shared script methods.
+								registeredMethods.AppendLine(lines[i]);
+							}
+						}
+						else { mainSubScript.AppendLine(lines[i]); }
+					}
+					else
+					{
+						mainSubScript.AppendLine(lines[i]);
+
+						if (line.IndexOf("END SUB") == 0)
+						{
+							isRegisterMethod = false;
+
+						}
 					}
 				}
-			}
-			if (registeredMethods.Length > 0)
-				RegisterScriptMethod(registeredMethods.ToString());
+				if (registeredMethods.Length > 0)
+					RegisterScriptMethod(registeredMethods.ToString());
 
-			// A Main that was present but produced an empty body still runs.
-			if (mainSubScript.Length > 0 || isMainSub)
-			{
-				ExecuteScript(mainSubScript.ToString());
+				// A Main that was present but produced an empty body still runs.
+				if (mainSubScript.Length > 0 || isMainSub)
+				{
+					ExecuteScript(mainSubScript.ToString());
+				}
 			}
-			if (!string.IsNullOrEmpty(binder.Filename))
+			finally
 			{
-				Directory.SetCurrentDirectory(prevPath);
+				if (!string.IsNullOrEmpty(binder.Filename))
+				{
+					Directory.SetCurrentDirectory(prevPath);
+				}
 			}
 		}
 	}

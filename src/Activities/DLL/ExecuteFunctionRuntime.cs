@@ -8,8 +8,10 @@ using System;
 using AutoMate.Plugins.Runtime;
 using System.IO;
 using System.Reflection;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
+using System.Security.Cryptography;
 
 namespace AutoMate.Plugins.Advanced.Runtime.Activities.DLL
 {
@@ -27,6 +29,12 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.DLL
         /// dependencies in the same folder.
         /// </summary>
         private string DllFile { get; set; }
+
+        /// <summary>
+        /// The assemblies loaded into the current domain, by their content, so that each is loaded
+        /// only once however often it is called.
+        /// </summary>
+        private static readonly ConcurrentDictionary<string, Assembly> LoadedAssemblies = new ConcurrentDictionary<string, Assembly>();
 
         #endregion
 
@@ -88,11 +96,13 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.DLL
                             // dependency lookups made while loading read it.
                             DllFile = dllPath;
 
-                            // Add the event handler for handling AssemblyResolve event
+                            // Add the event handler for handling AssemblyResolve event; it is
+                            // removed when the step ends.
                             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(CurrentDomain_AssemblyResolve);
                             // Loading from bytes does not keep the DLL file open, but the assembly
-                            // stays in the current domain, not in the one that gets unloaded.
-                            assembly = Assembly.Load(File.ReadAllBytes(dllPath));
+                            // stays in the current domain, not in the one that gets unloaded, so
+                            // the same content is loaded only once.
+                            assembly = LoadAssembly(dllPath);
 
                             if (assembly != null)
                             {
@@ -307,7 +317,10 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.DLL
                 }
             }
             finally
-            { AppDomain.Unload(appDomain); }
+            {
+                AppDomain.CurrentDomain.AssemblyResolve -= CurrentDomain_AssemblyResolve;
+                AppDomain.Unload(appDomain);
+            }
         }
 
         /// <summary>
@@ -362,11 +375,21 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.DLL
                     // Only dependencies sitting next to the loaded DLL are resolved; returning
                     // null lets the normal lookup continue.
                     if (File.Exists(assemblyFile))
-                        return Assembly.Load(File.ReadAllBytes(assemblyFile));
+                        return LoadAssembly(assemblyFile);
                 }                                
             }
 
             return null;
+        }
+
+        /// <summary>
+        /// Loads a DLL from its bytes, or returns the assembly already loaded with the same bytes.
+        /// </summary>
+        private static Assembly LoadAssembly(string path)
+        {
+            byte[] bytes = File.ReadAllBytes(path);
+            using (var sha = SHA256.Create())
+                return LoadedAssemblies.GetOrAdd(Convert.ToBase64String(sha.ComputeHash(bytes)), key => Assembly.Load(bytes));
         }
     }
 }

@@ -122,26 +122,30 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Security
             KeePassLib.Security.ProtectedString psNew = new KeePassLib.Security.ProtectedString(false);
 
             string strNew = string.Empty;
+            int attempts = 0;
             while (true)
             {
-                // The returned status is not checked; only the null check and the pattern test
-                // decide whether the result is kept.
                 var error = KeePassLib.Cryptography.PasswordGenerator.PwGenerator.Generate(psNew, profile, null);
                 strNew = psNew.ReadString();
 
-                // A null result cannot be retried, so it fails the step instead of looping.
-                if (strNew == null)
+                // A failed status or an empty result cannot be retried, so it fails the step
+                // instead of looping.
+                if (error != KeePassLib.Cryptography.PasswordGenerator.PwgError.Success || string.IsNullOrEmpty(strNew))
                 {
                     throw new ActivityException(AdvancedErrors.SecurityGeneratePasswordFailed, string.Format(R.ErrorSecurityFailed_f, R.NullWhiteSpaceError));
                 }
 
                 // A digit followed by e or E (such as "4e7") can be read as a number in exponent
                 // form when the value is later used as a variable, so such passwords are discarded
-                // and generated again; this loops until one without that shape appears.
+                // and generated again until one without that shape appears.
                 Regex regEx = new Regex(@"\d(e|E)\d*");
                 Match Match_reg = regEx.Match(strNew);
                 if (!Match_reg.Success)
                     break;
+                // A pattern or set that keeps making that shape fails the step instead of looping
+                // without end.
+                if (++attempts == 1000)
+                    throw new ActivityException(AdvancedErrors.SecurityGeneratePasswordFailed, string.Format(R.ErrorSecurityFailed_f, R.NullWhiteSpaceError));
             }
 
             return strNew;

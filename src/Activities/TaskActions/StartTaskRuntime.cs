@@ -86,12 +86,12 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.TaskActions
                         string.IsNullOrEmpty(rManagedTask))
                     {
                         var ErrorText = string.Format(R.NoSuchTaskName, rManagedTask);
-                        // If Muffle swallows the error, execution goes on and tries to start a
-                        // task with an empty name.
+                        // If Muffle swallows the error, the step ends without starting a task.
                         Muffle(() =>
                         {
                             throw new ActivityException(AutomateActionErrors.TaskFileDoesNotExist, ErrorText);
                         });
+                        return;
                     }
 
                     try

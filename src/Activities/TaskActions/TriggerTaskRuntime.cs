@@ -31,13 +31,14 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.TaskActions
             Log(R.ActivityRunningTriggeringTask, mTask);
             var taskid = GetManagedTaskId(mTask);
 
-            // If Muffle swallows this error, the run request is still sent with an empty ID.
+            // If Muffle swallows this error, the step ends without a run request.
             if (string.IsNullOrEmpty(taskid))
             {
                 Muffle(() => 
                 {
                     throw new ActivityException(AutomateActionErrors.TaskFileDoesNotExist, R.MissingTask);
                 });
+                return;
             }
 
             try

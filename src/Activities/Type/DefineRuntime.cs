@@ -17,7 +17,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
 
         /// <summary>
         /// Defining a type name that already exists is expected to show up as ArgumentException and
-        /// is reported as TypeAlreadyExist. Any other ArgumentException gets the same report.
+        /// is reported as TypeAlreadyExist; any other failure is reported as CreatingTypeFailed.
         /// </summary>
         protected override void ExecuteStep(ExecuteArgs args)
         {
@@ -41,7 +41,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                 // by Runtime in a function whole(maybe across functions).
                 throw e;
             }
-            catch (ArgumentException) 
+            catch (ArgumentException) when (ContainsSession(resultTypeName))
             {
                 throw new ActivityException(AdvancedErrors.TypeAlreadyExist,
                             string.Format(R.ErrorTypeAlreadyExist_f, resultTypeName));
@@ -102,28 +102,24 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                                 propertyMemberType = type.DerivedType.Assembly.GetType(type.DerivedType + "[]");
                         }
                     }
-                    else
+                    if (propertyMemberType == null)
                     {
-                        // The message names the type being defined, not the property type that
-                        // could not be found.
+                        // The property's type is not defined, or its session holds no type.
                         throw new ActivityException(AdvancedErrors.TypeNotDefine,
-                            string.Format(R.ErrorTypeNotDefine_f, typeName));
+                            string.Format(R.ErrorTypeNotDefine_f, propertyTypeBuffer));
                     }
                 }
 
                 //Create private field
                 FieldBuilder fieldBuilder = typeBuilder.DefineField("_" + propertyName, propertyMemberType, FieldAttributes.Private);
-                // A property whose type resolved to null still gets defined with a null type.
                 PropertyBuilder propertyBuilder = typeBuilder.DefineProperty(propertyName, PropertyAttributes.None, propertyMemberType, new System.Type[] { propertyMemberType });
                 MethodAttributes getSetAttr = MethodAttributes.Family | MethodAttributes.FamANDAssem | MethodAttributes.HideBySig;
-                // Every property shares the accessor names "get_value" and "set_value", each as a
-                // separate overload-free method definition.
-                MethodBuilder getAccessor = typeBuilder.DefineMethod("get_value", getSetAttr, propertyMemberType, System.Type.EmptyTypes);
+                MethodBuilder getAccessor = typeBuilder.DefineMethod("get_" + propertyName, getSetAttr, propertyMemberType, System.Type.EmptyTypes);
                 ILGenerator getIl = getAccessor.GetILGenerator();
                 getIl.Emit(OpCodes.Ldarg_0);
                 getIl.Emit(OpCodes.Ldfld, fieldBuilder);
                 getIl.Emit(OpCodes.Ret);
-                MethodBuilder setAccessor = typeBuilder.DefineMethod("set_value", getSetAttr, null, new System.Type[] { propertyMemberType });
+                MethodBuilder setAccessor = typeBuilder.DefineMethod("set_" + propertyName, getSetAttr, null, new System.Type[] { propertyMemberType });
                 ILGenerator setIl = setAccessor.GetILGenerator();
                 setIl.Emit(OpCodes.Ldarg_0);
                 setIl.Emit(OpCodes.Ldarg_1);

@@ -24,7 +24,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
             {                
                 // The session must already hold a JSON client under this name; the cast throws
                 // otherwise.
-                IJsonClient jsonDoc = (IJsonClient)GetSession(binder.JsonObject);
+                IJsonClient jsonDoc = (IJsonClient)GetSession(binder.RJsonObject);
                 
                 Progress = 45;
               
@@ -99,16 +99,15 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                             float singleResult;
                             int intResult;
 
-                            // Float is tried first, so integers are also stored as float and lose
-                            // precision beyond about seven digits; the int branch is reached only
-                            // when the float parse fails.
-                            if (float.TryParse(binder.NewValue, out singleResult))
-                            {
-                                jsonDoc.AddField(binder.Path, binder.NewField, singleResult);
-                            }
-                            else if (int.TryParse(binder.NewValue, out intResult))
+                            // Int is tried first, so whole numbers are stored exactly; other
+                            // numbers are stored as float.
+                            if (int.TryParse(binder.NewValue, out intResult))
                             {
                                 jsonDoc.AddField(binder.Path, binder.NewField, intResult);
+                            }
+                            else if (float.TryParse(binder.NewValue, out singleResult))
+                            {
+                                jsonDoc.AddField(binder.Path, binder.NewField, singleResult);
                             }
                             else
                             {

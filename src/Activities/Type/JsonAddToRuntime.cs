@@ -155,22 +155,21 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                                 break;
                             case JsonTypes.Number:
                                 // try to parse to Integer or Float
-                                float number;
-                                // float is tried first, and it also parses whole numbers, so "5"
-                                // is stored as 5.0 Float; the int branch is reached only when
-                                // float parsing fails.
-                                if (float.TryParse(binder.ValueToAdd, out number))
+                                int integer;
+                                // int is tried first, so whole numbers are stored exactly as
+                                // Integer; the float branch is reached only when int parsing fails.
+                                if (int.TryParse(binder.ValueToAdd, out integer))
                                 {
-                                    objToAdd = number;
-                                    jTokenType = JTokenType.Float;
+                                    objToAdd = integer;
+                                    jTokenType = JTokenType.Integer;
                                 }
                                 else
                                 {
-                                    int integer;
-                                    if (int.TryParse(binder.ValueToAdd, out integer))
+                                    float number;
+                                    if (float.TryParse(binder.ValueToAdd, out number))
                                     {
-                                        objToAdd = integer;
-                                        jTokenType = JTokenType.Integer;
+                                        objToAdd = number;
+                                        jTokenType = JTokenType.Float;
                                     }
                                     else
                                     {

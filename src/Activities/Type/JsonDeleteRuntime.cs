@@ -19,12 +19,11 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
         /// </summary>
         protected override void ExecuteStep(ExecuteArgs args)
         {
-            // Deletes the field at Path from the session named by the unresolved JsonObject value,
-            // unlike the other steps, which use RJsonObject.
+            // Deletes the field at Path from the session named by the resolved JsonObject value.
             var binder = args.Binder as JsonDeleteBinder;
             if (binder != null)
             {
-                IJsonClient jsonClient = (IJsonClient)this.GetSession(binder.JsonObject);
+                IJsonClient jsonClient = (IJsonClient)this.GetSession(binder.RJsonObject);
 
                 this.Progress = 45;
                 this.Log(R.ActivitySDJsonDeleteFieldRunning, binder.Path, binder.JsonObject);

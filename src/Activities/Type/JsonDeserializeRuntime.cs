@@ -286,14 +286,14 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                 PropertyBuilder customerNamePropBldr = myTypeBuilder.DefineProperty(nPoperty.Name, PropertyAttributes.None, propertyType, new Type[] { propertyType });
                 MethodAttributes getSetAttr = MethodAttributes.Family | MethodAttributes.FamANDAssem | MethodAttributes.HideBySig;
 
-                MethodBuilder custNameGetPropMthdBldr = myTypeBuilder.DefineMethod("get_value", getSetAttr, propertyType, Type.EmptyTypes);
+                MethodBuilder custNameGetPropMthdBldr = myTypeBuilder.DefineMethod("get_" + nPoperty.Name, getSetAttr, propertyType, Type.EmptyTypes);
                 ILGenerator custNameGetIL = custNameGetPropMthdBldr.GetILGenerator();
 
                 custNameGetIL.Emit(OpCodes.Ldarg_0);
                 custNameGetIL.Emit(OpCodes.Ldfld, field);
                 custNameGetIL.Emit(OpCodes.Ret);
 
-                MethodBuilder custNameSetPropMthdBldr = myTypeBuilder.DefineMethod("set_value", getSetAttr, null, new Type[] { propertyType });
+                MethodBuilder custNameSetPropMthdBldr = myTypeBuilder.DefineMethod("set_" + nPoperty.Name, getSetAttr, null, new Type[] { propertyType });
 
                 ILGenerator custNameSetIL = custNameSetPropMthdBldr.GetILGenerator();
 
@@ -513,7 +513,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                 // dependencies and removes them from the lists of the other keys. Keys are scanned
                 // from last to first, and arrKeys is a snapshot, so a key freed in this pass can
                 // still be emitted later in the same pass. If the keys depend on each other in a
-                // cycle, no count ever reaches zero and the loop does not end.
+                // cycle, no count ever reaches zero and the step fails.
                 for (int index = arrKeys.Count; index > 0; index--)
                 {
                     if (dependencyGraph[arrKeys[index - 1]].Count == 0)
@@ -529,6 +529,8 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                         }
                     }
                 }
+                if (dependencyGraph.Count == arrKeys.Count)
+                    throw new ActivityException(AdvancedErrors.JsonDeserializePropertyNotMatched, string.Format(R.ErrorTypeNotDefine_f, arrKeys[0]));
                 arrKeys = dependencyGraph.Keys.ToList();
             }
 

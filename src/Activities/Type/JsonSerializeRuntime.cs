@@ -94,9 +94,9 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                     if (binder.FormattedText)
                         serializedText = FormatJsonString(serializedText);
                     // JavaScriptSerializer writes a property literally named "__type" as its own
-                    // type-hint key, so the data type uses "type__" and the name is swapped back
-                    // only after serializing and formatting.
-                    serializedText = serializedText.Replace("type__", "__type");
+                    // type-hint key, so the data type uses "type__" and the key is swapped back
+                    // only after serializing and formatting, leaving values and other names alone.
+                    serializedText = serializedText.Replace("\"type__\":", "\"__type\":");
                     UpdateVariable(jsonString, serializedText, false);
                 }
             }
@@ -182,7 +182,8 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
             Type objectType = returnObject?.GetType();
             if (objectType == null || objectType.IsValueType || objectType == typeof(string) || objectType == typeof(object) || typeof(IEnumerable).IsAssignableFrom(objectType))
                 return (null);
-            PropertyInfo[] properties = objectType.GetProperties();
+            // Properties without a setter, such as computed ones, are left as they are.
+            PropertyInfo[] properties = Array.FindAll(objectType.GetProperties(), p => p.CanWrite);
             foreach (PropertyInfo property in properties)
             {
                 string variablePath = structureName + "." + property.Name;
@@ -226,8 +227,10 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                             {
                                 int upperBound = GetArrayUpperBound(variablePath, 0);
                                 // A bound of 0 still produces one element, so a record array is
-                                // never empty and element 0 is read from "path(0)".
-                                if (upperBound == 0)
+                                // never empty and element 0 is read from "path(0)"; for elements
+                                // of the object's own type, as in a tree, only where that
+                                // structure holds a member, so the tree ends.
+                                if (upperBound == 0 && (property.PropertyType.GetElementType() != objectType || Array.Exists(properties, p => VariableExists(string.Format("{0}(0).{1}", variablePath, p.Name)))))
                                     upperBound++;
                                 Type elementType = property.PropertyType.GetElementType();
                                 Array a = Array.CreateInstance(elementType, upperBound);
@@ -245,7 +248,11 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                 else
                 {
                     // A nested record type needs a public parameterless constructor; without one,
-                    // Activator throws and the step fails through the general catch.
+                    // Activator throws and the step fails through the general catch. A record of
+                    // the object's own type, as in a linked node, is read only where its structure
+                    // holds a member, so the chain ends with null.
+                    if (property.PropertyType == objectType && !Array.Exists(properties, p => VariableExists(variablePath + "." + p.Name)))
+                        continue;
                     object newObj = Activator.CreateInstance(property.PropertyType);
                     newObj = UpdateObjectFromStructure(newObj, variablePath);
                     property.SetValue(returnObject, newObj);

@@ -54,6 +54,7 @@ namespace AutoMate.Plugins.Advanced.Binders.Type
     public class JsonAddBinder : Binder
     {
         public string JsonObject { get; set; }
+        public string RJsonObject => RFilter(JsonObject, nameof(JsonObject));
         public string Path { get; set; }
         public string NewField { get; set; }
         public string NewValue { get; set; }
@@ -105,6 +106,7 @@ namespace AutoMate.Plugins.Advanced.Binders.Type
     public class JsonDeleteBinder : Binder
     {
         public string JsonObject { get; set; }
+        public string RJsonObject => RFilter(JsonObject, nameof(JsonObject));
         public string Path { get; set; }
     }
 

@@ -67,8 +67,8 @@ namespace AutoMate.Plugins.Runtime
 
         /// <summary>
         /// Declares name.Prop for each public property of the type: a primitive gets an empty value, an
-        /// array an array sized from arrayMembers["name.Prop"] ("(3)" or "(3,4)"), a class its own
-        /// members. With rows, the records name(0) to name(rows - 1) are declared instead.
+        /// array or list an array sized from arrayMembers["name.Prop"] ("(3)" or "(3,4)"), else one of
+        /// size 0, a class its own members. With rows, the records name(0) to name(rows - 1) are declared instead.
         /// </summary>
         public void DeclareMembers(string name, System.Type type, int rowCount, Dictionary<string, string> arrayMembers)
         {
@@ -89,13 +89,14 @@ namespace AutoMate.Plugins.Runtime
                 string member = name + "." + property.Name;
                 System.Type propertyType = property.PropertyType;
                 string size;
-                if (!ActivityRuntime.IsPrimitive(propertyType) && typeof(IEnumerable).IsAssignableFrom(propertyType)
-                    && arrayMembers != null && arrayMembers.TryGetValue(member, out size))
+                if (!ActivityRuntime.IsPrimitive(propertyType) && typeof(IEnumerable).IsAssignableFrom(propertyType))
                 {
+                    if (arrayMembers == null || !arrayMembers.TryGetValue(member, out size))
+                        size = "(0)";
                     int[] sizes = size.Trim('(', ')', ' ').Split(',').Select(s => int.Parse(s, CultureInfo.InvariantCulture)).ToArray();
                     CreateArray(member, string.Empty, sizes[0], sizes.Length > 1 ? sizes[1] : 0, sizes.Length > 2 ? sizes[2] : 0);
                 }
-                else if (ActivityRuntime.IsPrimitive(propertyType) || typeof(IEnumerable).IsAssignableFrom(propertyType) || !propertyType.IsClass)
+                else if (ActivityRuntime.IsPrimitive(propertyType) || !propertyType.IsClass)
                     values[member] = string.Empty;
                 else
                     DeclareRecord(member, propertyType, arrayMembers);
