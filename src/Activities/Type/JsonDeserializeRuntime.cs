@@ -79,10 +79,10 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                         int index = 0;
                         foreach (dynamic n in dynObj)
                         {
-                            Dictionary<string, string> dptionarySelected = DisplayDictionary(n, new Dictionary<string, string>(), $"{resultStructure}({index})");
+                            Dictionary<string, string> elementArrays = DisplayDictionary(n, new Dictionary<string, string>(), $"{resultStructure}({index})");
                             // The key/value pairs of all elements are merged. When keys are
                             // duplicated, the value from the earliest element is kept.
-                            keyValuePairs = keyValuePairs.Concat(dptionarySelected).GroupBy(d => d.Key).ToDictionary(d => d.Key, d => d.First().Value);
+                            keyValuePairs = keyValuePairs.Concat(elementArrays).GroupBy(d => d.Key).ToDictionary(d => d.Key, d => d.First().Value);
                             index++;
                         }
                         // Members are declared before any values are written, so that the
@@ -160,28 +160,28 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                     {
                         propName = "[" + propName + "]";
                     }
-                    string narrowScopedObjName = structureName + "." + propName;
-                    string narrowSetdPropName = prop.Name.Replace(structureName + ".", string.Empty);
+                    string variableName = structureName + "." + propName;
+                    string objectKey = prop.Name.Replace(structureName + ".", string.Empty);
                     var objValue = string.Empty;
                     try
                     {
                         // A key missing from the JSON leaves the value empty instead of failing.
                         // The last argument of UpdateVariable is tied to whether a value was
                         // found.
-                        objValue = Convert.ToString(dictionary[narrowSetdPropName]);
+                        objValue = Convert.ToString(dictionary[objectKey]);
                     }
                     catch { }
-                    UpdateVariable(narrowScopedObjName, objValue, false, !string.IsNullOrEmpty(objValue), false);
+                    UpdateVariable(variableName, objValue, false, !string.IsNullOrEmpty(objValue), false);
                 }
                 else if (Utilities.IsArrayType(prop.PropertyType.Name))
                 {
-                    string narrowScopedObjName = structureName + "." + prop.Name;
-                    string narrowSetdPropName = prop.Name.Replace(structureName + ".", string.Empty);
+                    string variableName = structureName + "." + prop.Name;
+                    string objectKey = prop.Name.Replace(structureName + ".", string.Empty);
 
                     int index = 0;
-                    foreach (dynamic p in dictionary[narrowSetdPropName])
+                    foreach (dynamic p in dictionary[objectKey])
                     {
-                        string scopedParam = string.Format("{0}({1})", narrowScopedObjName, index);
+                        string scopedParam = string.Format("{0}({1})", variableName, index);
 
                         UpdateVariable(scopedParam, Convert.ToString(p));
                         index++;
@@ -190,13 +190,13 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                 }
                 else
                 {
-                    string narrowScopedObjName = prop.PropertyType.Name;
-                    bool isArrayType = narrowScopedObjName.Contains("[");
+                    string propertyTypeName = prop.PropertyType.Name;
+                    bool isArrayType = propertyTypeName.Contains("[");
                     // An array property's type name, for example "Item[]", is cut back to "Item"
                     // to find the session of its element type.
                     if (isArrayType)
-                        narrowScopedObjName = prop.PropertyType.Name.Substring(0, prop.PropertyType.Name.IndexOf('['));
-                    var derivedType = GetSession(narrowScopedObjName) as AutoMateType;
+                        propertyTypeName = prop.PropertyType.Name.Substring(0, prop.PropertyType.Name.IndexOf('['));
+                    var derivedType = GetSession(propertyTypeName) as AutoMateType;
                     if (derivedType?.DerivedType != null)
                     {
                         // Here the dictionary is indexed by prop.Name directly. A missing key
@@ -229,31 +229,31 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
         {
             // Each built type goes into its own dynamic assembly with a GUID name, so repeated
             // runs never clash on the assembly name.
-            AssemblyName myAssemblyName = new AssemblyName()
+            AssemblyName assemblyName = new AssemblyName()
             {
                 Name = Guid.NewGuid().ToString(),
             };
-            AssemblyBuilder newAssembly =
-                            Thread.GetDomain().DefineDynamicAssembly(myAssemblyName, AssemblyBuilderAccess.RunAndSave);
+            AssemblyBuilder assemblyBuilder =
+                            Thread.GetDomain().DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.RunAndSave);
 
-            ModuleBuilder newModule = newAssembly.DefineDynamicModule("TempModule", "TempModule.dll");
-            TypeBuilder myTypeBuilder = newModule.DefineType(typeName, TypeAttributes.Public);
+            ModuleBuilder moduleBuilder = assemblyBuilder.DefineDynamicModule("TempModule", "TempModule.dll");
+            TypeBuilder typeBuilder = moduleBuilder.DefineType(typeName, TypeAttributes.Public);
 
-            foreach (Property nPoperty in propertyList)
+            foreach (Property property in propertyList)
             {
                 Type propertyType = null;
-                if (string.IsNullOrEmpty(nPoperty.Type))
+                if (string.IsNullOrEmpty(property.Type))
                     propertyType = null;
-                else if (Utilities.IsPrimitiveType(nPoperty.Type))
-                    propertyType = Utilities.CreateType(nPoperty.Type);
-                else if (Utilities.IsArrayType(nPoperty.Type))
-                    propertyType = Utilities.CreateArrayType(nPoperty.Type);
+                else if (Utilities.IsPrimitiveType(property.Type))
+                    propertyType = Utilities.CreateType(property.Type);
+                else if (Utilities.IsArrayType(property.Type))
+                    propertyType = Utilities.CreateArrayType(property.Type);
                 else
                 {
-                    string objTypeName = nPoperty.Type;
-                    int index = nPoperty.Type.IndexOf('[');
+                    string objTypeName = property.Type;
+                    int index = property.Type.IndexOf('[');
                     if (index != -1)
-                        objTypeName = nPoperty.Type.Substring(0, index);
+                        objTypeName = property.Type.Substring(0, index);
                     if (ContainsSession(objTypeName))
                     {
                         var type = GetSession(objTypeName) as AutoMateType;
@@ -282,31 +282,31 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                 // Each property is backed by a private field named "_" plus the property name. The
                 // accessor methods are attached to the property through SetGetMethod and
                 // SetSetMethod, not through their method names.
-                FieldBuilder field = myTypeBuilder.DefineField("_" + nPoperty.Name, propertyType, FieldAttributes.Private);
-                PropertyBuilder customerNamePropBldr = myTypeBuilder.DefineProperty(nPoperty.Name, PropertyAttributes.None, propertyType, new Type[] { propertyType });
+                FieldBuilder field = typeBuilder.DefineField("_" + property.Name, propertyType, FieldAttributes.Private);
+                PropertyBuilder propertyBuilder = typeBuilder.DefineProperty(property.Name, PropertyAttributes.None, propertyType, new Type[] { propertyType });
                 MethodAttributes getSetAttr = MethodAttributes.Family | MethodAttributes.FamANDAssem | MethodAttributes.HideBySig;
 
-                MethodBuilder custNameGetPropMthdBldr = myTypeBuilder.DefineMethod("get_" + nPoperty.Name, getSetAttr, propertyType, Type.EmptyTypes);
-                ILGenerator custNameGetIL = custNameGetPropMthdBldr.GetILGenerator();
+                MethodBuilder getAccessor = typeBuilder.DefineMethod("get_" + property.Name, getSetAttr, propertyType, Type.EmptyTypes);
+                ILGenerator getIl = getAccessor.GetILGenerator();
 
-                custNameGetIL.Emit(OpCodes.Ldarg_0);
-                custNameGetIL.Emit(OpCodes.Ldfld, field);
-                custNameGetIL.Emit(OpCodes.Ret);
+                getIl.Emit(OpCodes.Ldarg_0);
+                getIl.Emit(OpCodes.Ldfld, field);
+                getIl.Emit(OpCodes.Ret);
 
-                MethodBuilder custNameSetPropMthdBldr = myTypeBuilder.DefineMethod("set_" + nPoperty.Name, getSetAttr, null, new Type[] { propertyType });
+                MethodBuilder setAccessor = typeBuilder.DefineMethod("set_" + property.Name, getSetAttr, null, new Type[] { propertyType });
 
-                ILGenerator custNameSetIL = custNameSetPropMthdBldr.GetILGenerator();
+                ILGenerator setIl = setAccessor.GetILGenerator();
 
-                custNameSetIL.Emit(OpCodes.Ldarg_0);
-                custNameSetIL.Emit(OpCodes.Ldarg_1);
-                custNameSetIL.Emit(OpCodes.Stfld, field);
-                custNameSetIL.Emit(OpCodes.Ret);
+                setIl.Emit(OpCodes.Ldarg_0);
+                setIl.Emit(OpCodes.Ldarg_1);
+                setIl.Emit(OpCodes.Stfld, field);
+                setIl.Emit(OpCodes.Ret);
 
-                customerNamePropBldr.SetGetMethod(custNameGetPropMthdBldr);
-                customerNamePropBldr.SetSetMethod(custNameSetPropMthdBldr);
+                propertyBuilder.SetGetMethod(getAccessor);
+                propertyBuilder.SetSetMethod(setAccessor);
             }
             Progress = 60;
-            return (myTypeBuilder.CreateType());
+            return (typeBuilder.CreateType());
         }
 
         private void GenerateCustomType(Dictionary<string, object> dictObjects, string customTypeName)
@@ -333,35 +333,35 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                 // nested type it refers to is already registered as a session.
                 var rootClassProp = hashTypesProperties[customTypeName];
                 hashTypesProperties.Remove(customTypeName);
-                var ordderedHash = GetOrderedList(hashTypesProperties);
+                var orderedTypes = GetOrderedList(hashTypesProperties);
                 Dictionary<string, string> typesRandomNames = new Dictionary<string, string>();
                 // Each nested type gets a random name so that names generated by separate runs, or
                 // taken from JSON keys, never collide with session names already in use. The
                 // property types are rewritten to those names before any type is built.
-                foreach (var pair in ordderedHash)
+                foreach (var pair in orderedTypes)
                 {
                     if (!typesRandomNames.ContainsKey(pair.Key))
                         typesRandomNames.Add(pair.Key, Path.GetRandomFileName().Replace(".", string.Empty));
                 }
-                foreach (var pair in ordderedHash)
+                foreach (var pair in orderedTypes)
                 {
-                    FillRandomFileNames(pair.Value, typesRandomNames);
+                    FillRandomTypeNames(pair.Value, typesRandomNames);
                 }
-                foreach (var pair in ordderedHash)
+                foreach (var pair in orderedTypes)
                 {
                     // A type whose JSON name is already a session is not rebuilt. Only names that
                     // are not yet present are built and registered, under their random names.
                     if(!ContainsSession(pair.Key))
                     {
-                        string customTypeNvas = pair.Key;
-                        if (typesRandomNames.ContainsKey(customTypeNvas))
-                            customTypeNvas = typesRandomNames[customTypeNvas];
+                        string typeName = pair.Key;
+                        if (typesRandomNames.ContainsKey(typeName))
+                            typeName = typesRandomNames[typeName];
                         AutoMateType type = new AutoMateType();
-                        type.DerivedType = BuildCustomType(customTypeNvas, pair.Value);
-                        AddSession(customTypeNvas, type, false);
+                        type.DerivedType = BuildCustomType(typeName, pair.Value);
+                        AddSession(typeName, type, false);
                     }
                 }
-                FillRandomFileNames(rootClassProp, typesRandomNames);
+                FillRandomTypeNames(rootClassProp, typesRandomNames);
                 AutoMateType derivedType = new AutoMateType() { DerivedType = BuildCustomType(customTypeName, rootClassProp) };
                 AddSession(customTypeName, derivedType, false);
 
@@ -380,7 +380,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
 
         private Dictionary<string, List<Property>> GetAllTypes(Dictionary<string, object> dictObjects, Dictionary<string, List<Property>> customTypes, string customTypeName)
         {
-            List<Property> strProp = new List<Property>();
+            List<Property> typeProperties = new List<Property>();
             foreach (var pair in dictObjects)
             {
                 string propName = pair.Key;
@@ -388,7 +388,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                 if (expProp != null)
                 {
                     GetAllTypes(expProp, customTypes, propName);
-                    strProp.Add(new Property() { Name = propName, Type = propName });
+                    typeProperties.Add(new Property() { Name = propName, Type = propName });
                 }
                 else
                 {
@@ -408,14 +408,14 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                                 if (arrayItem != null)
                                 {
                                     GetAllTypes(arrayItem, customTypes, propName);
-                                    strProp.Add(new Property() { Name = propName, Type = propName });
+                                    typeProperties.Add(new Property() { Name = propName, Type = propName });
                                 }
                                 else
                                 {
                                     var propType = Utilities.GetTypeOfObject(item);
                                     if (item is string || propType != null)
                                     {
-                                        strProp.Add(new Property() { Name = propName, Type = propType });
+                                        typeProperties.Add(new Property() { Name = propName, Type = propType });
                                     }
                                 }
                             }
@@ -428,8 +428,8 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                         {
                             if (!customTypes.ContainsKey(propName))
                                 customTypes.Add(propName, new List<Property>());
-                            strProp.Add(new Property() { Name = propName, Type = propName });
-                            strProp.Add(new Property() { Name = propName, Type = propName });
+                            typeProperties.Add(new Property() { Name = propName, Type = propName });
+                            typeProperties.Add(new Property() { Name = propName, Type = propName });
                         }
                     }
                     else
@@ -444,14 +444,14 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                                 if (arrayItem != null)
                                 {
                                     GetAllTypes(arrayItem, customTypes, propName);
-                                    strProp.Add(new Property() { Name = propName, Type = propName });
+                                    typeProperties.Add(new Property() { Name = propName, Type = propName });
                                 }
                                 else
                                 {
                                     itemType = Utilities.GetTypeOfObject(item);
                                     if (item is string || itemType != null)
                                     {
-                                        strProp.Add(new Property() { Name = propName, Type = itemType });
+                                        typeProperties.Add(new Property() { Name = propName, Type = itemType });
                                     }
                                 }
                             }
@@ -460,11 +460,11 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                             // dictionary, itemType stays null and the property name is used as the
                             // element type.
                             if (arrObject.Length == 1)
-                                strProp.Add(new Property() { Name = propName, Type = itemType ?? propName });
+                                typeProperties.Add(new Property() { Name = propName, Type = itemType ?? propName });
                         }
                         else
                         {
-                            strProp.Add(new Property() { Name = propName, Type = (Utilities.GetTypeOfObject(pair.Value) ?? "String") });
+                            typeProperties.Add(new Property() { Name = propName, Type = (Utilities.GetTypeOfObject(pair.Value) ?? "String") });
                         }
                     }
                 }
@@ -472,12 +472,12 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
 
             if (!customTypes.ContainsKey(customTypeName))
             {
-                customTypes.Add(customTypeName, strProp);
+                customTypes.Add(customTypeName, typeProperties);
             }
-            else if (strProp.Count >= customTypes[customTypeName].Count)
+            else if (typeProperties.Count >= customTypes[customTypeName].Count)
             {
                 customTypes.Remove(customTypeName);
-                customTypes.Add(customTypeName, strProp);
+                customTypes.Add(customTypeName, typeProperties);
             }
             return customTypes;
         }
@@ -541,7 +541,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
             return orderedObjects;
         }
 
-        private void FillRandomFileNames(List<Property> properties, Dictionary<string, string> typesRandomNames)
+        private void FillRandomTypeNames(List<Property> properties, Dictionary<string, string> typesRandomNames)
         {
             foreach (Property property in properties)
             {
