@@ -36,7 +36,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.MachineLearning
             if (Directory.Exists(binder.ModelLocation) && File.Exists(fileLocation) && File.Exists(inputModelLocation) && File.Exists(outputModelLocation))
             {
                 Progress = 20;
-                System.Type ModelInput, ModelOutput;
+                System.Type inputType, outputType;
                 IMachineLearningClient client;
                 try
                 {
@@ -48,8 +48,8 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.MachineLearning
                     {
                         throw new ArgumentException();
                     }
-                    ModelInput = exportedTypes.First();
-                    ModelOutput = exportedTypes.Last();
+                    inputType = exportedTypes.First();
+                    outputType = exportedTypes.Last();
                 }
                 catch
                 {
@@ -61,7 +61,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.MachineLearning
                 try
                 {
                     client = new MachineLearningClient();
-                    client.LoadModel(fileLocation, ModelInput, ModelOutput);
+                    client.LoadModel(fileLocation, inputType, outputType);
                 }
                 catch (Exception ex)
                 {

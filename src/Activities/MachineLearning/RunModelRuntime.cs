@@ -30,14 +30,14 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.MachineLearning
 			try
 			{
 				//construct
-				object ModelInput = Activator.CreateInstance(mlClient.InputType);
+				object modelInput = Activator.CreateInstance(mlClient.InputType);
 				string modelInputValue = string.Empty;
 				foreach (ModelInputProperty prop in binder.Inputs)
 				{
-					PropertyInfo p_info = mlClient.InputType.GetProperty(prop.Name);
+					PropertyInfo propertyInfo = mlClient.InputType.GetProperty(prop.Name);
 					// Every binder input must name a property of the loaded model's input type;
 					// one unknown name stops the whole step before prediction.
-					if (p_info == null)
+					if (propertyInfo == null)
 					{
 						throw new ArgumentException(String.Format(AutoMate.Resources.Plugins.Advanced.R.ErrorLoadedModelInputsMismatch, prop.Name));
 					}
@@ -51,12 +51,12 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.MachineLearning
 					// Inputs arrive as text; ChangeType converts them to the property's declared
 					// type and throws if the text does not parse, e.g. "abc" into a float
 					// property.
-					p_info.SetValue(ModelInput, Convert.ChangeType(modelInputValue, p_info.PropertyType));
+					propertyInfo.SetValue(modelInput, Convert.ChangeType(modelInputValue, propertyInfo.PropertyType));
 				}
 				Progress = 30;
 
 				// Make a single prediction on the input data
-				var modelOutput = mlClient.Predict(ModelInput);
+				var modelOutput = mlClient.Predict(modelInput);
 				Progress = 70;
 
 				// The output is round-tripped through JSON so nested objects and arrays become
@@ -64,13 +64,13 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.MachineLearning
 				var jss = new JavaScriptSerializer();
 				var str = jss.Serialize(modelOutput);
 				var obj = jss.Deserialize<object>(str);
-				var dictionary_Obj = jss.Deserialize<Dictionary<string, object>>(str);
+				var outputDictionary = jss.Deserialize<Dictionary<string, object>>(str);
 
 				var keyList = new Dictionary<string, string>();
-				var objectList = DisplayDictionary(dictionary_Obj, keyList, binder.ResultStructure);
+				var arrayMembers = DisplayDictionary(outputDictionary, keyList, binder.ResultStructure);
 				// Result members are declared from the output type before they are filled, so the
 				// structure exists even for fields with no value.
-				DeclareMembers(binder.ResultStructure, mlClient.OutputType, 0, 0, 0, objectList, true);
+				DeclareMembers(binder.ResultStructure, mlClient.OutputType, 0, 0, 0, arrayMembers, true);
 
 				// Fill the result structure from the prediction output
 				GetObjectPropertiesFromCustomType(binder.ResultStructure, mlClient.OutputType, obj);
