@@ -5,7 +5,6 @@ using AutoMate.Plugins.Advanced.Runtime.Dialogs;
 using AutoMate.Plugins.Runtime;
 using AutoMate.Resources.Plugins.Advanced;
 using System;
-using System.Diagnostics.CodeAnalysis;
 
 namespace AutoMate.Plugins.Advanced.Runtime.Activities.Security
 {
@@ -35,50 +34,48 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Security
         /// Validate user account or password inputed against local machine credentials. 
         /// </summary>
         /// <param name="args"></param>
-        [SuppressMessage("Style", "IDE1006:Naming Styles", Justification = "...")]
         protected override void ExecuteStep(ExecuteArgs args)
         {
             var binder = args.Binder as AuthenticateBinder;
-            AmlParam parameters = args.Parameters;
 
             //(1)AuthenticateUser
             if (!string.IsNullOrEmpty(binder.UserName))
             {
-                string ColUserName = binder.UserName;
+                string userName = binder.UserName;
                 // The user name check compares only against the account running the process,
                 // ignoring case; no password is asked for.
-                if (!ColUserName.Equals(System.Environment.UserName, StringComparison.InvariantCultureIgnoreCase))
+                if (!userName.Equals(System.Environment.UserName, StringComparison.InvariantCultureIgnoreCase))
                 {
                     throw new ActivityException(AdvancedErrors.SecurityUserNotLoggedOn,
-                        string.Format(R.ErrorUserNotLoggedOn_f, ColUserName));
+                        string.Format(R.ErrorUserNotLoggedOn_f, userName));
                 }
-                Log(R.AuthenticateUser, ColUserName);
+                Log(R.AuthenticateUser, userName);
             }
             else
             {
-                bool bIsPwdSet = false;
-                string Pwd1 = string.Empty;
+                bool isPasswordSet = false;
+                string storedPassword = string.Empty;
 
                 // With a stored password only that password is compared; with none, the entered
                 // user name and password are checked against the machine accounts instead.
                 if (!string.IsNullOrEmpty(binder.Password))
                 {
-                    bIsPwdSet = true;
-                    Pwd1 = binder.Password;
+                    isPasswordSet = true;
+                    storedPassword = binder.Password;
                 }
 
-                string _userName = string.Empty;
-                string _password = string.Empty;
+                string enteredUserName = string.Empty;
+                string enteredPassword = string.Empty;
 
                 // The dialog is kept in a property so the abort handler can flag it while
                 // ShowDialog is blocking.
-                AuthenticateBox = new AuthenticateBox(bIsPwdSet);
+                AuthenticateBox = new AuthenticateBox(isPasswordSet);
                 AuthenticateBox.ShowDialog();
 
                 if (AuthenticateBox.IsOKClicked)
                 {
-                    _userName = AuthenticateBox.EnteredUsername;
-                    _password = AuthenticateBox.EnteredPassword;
+                    enteredUserName = AuthenticateBox.EnteredUsername;
+                    enteredPassword = AuthenticateBox.EnteredPassword;
                 }
 
                 // Clean-up always runs before the abort check, so the dialog is released even when
@@ -92,15 +89,15 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Security
 
 
                 //(2)AuthenticatePassword
-                if (bIsPwdSet)
+                if (isPasswordSet)
                 {
-                    if (string.IsNullOrEmpty(_password))
+                    if (string.IsNullOrEmpty(enteredPassword))
                     {
                         throw new ActivityException(AdvancedErrors.SecurityNewPwdNotEntered, R.ErrorPasswordNotEntered);
                     }
 
                     // Unlike the user name, the password comparison is ordinal and case-sensitive.
-                    if (!Pwd1.Equals(_password))
+                    if (!storedPassword.Equals(enteredPassword))
                     {
                         throw new ActivityException(AdvancedErrors.SecurityIncorrectPassword, R.ErrorIncorrectPassword);
                     }
@@ -111,9 +108,9 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Security
                 {
                     // Both fields must be non-empty; a cancelled dialog leaves them empty and ends
                     // here.
-                    if (!string.IsNullOrEmpty(_userName) && !string.IsNullOrEmpty(_password))
+                    if (!string.IsNullOrEmpty(enteredUserName) && !string.IsNullOrEmpty(enteredPassword))
                     {
-                        if (!Advanced.Core.Authenticate.AuthenticateUser(_userName, _password))
+                        if (!Advanced.Core.Authenticate.AuthenticateUser(enteredUserName, enteredPassword))
                         {
                             throw new ActivityException(AdvancedErrors.SecurityLogonFailureInvalidUserNameOrPassword, R.ErrorInvalidUsernameOrPwd);
                         }

@@ -21,7 +21,6 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Security
         /// <param name="args"></param>
         protected override void ExecuteStep(ExecuteArgs args)
         {
-            AmlParam parameters = args.Parameters;
             GeneratePasswordBinder binder = args.Binder as GeneratePasswordBinder;
             PasswordGenerationMode mode = binder.PwdGenMode;
 
@@ -139,8 +138,8 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Security
                 // form when the value is later used as a variable, so such passwords are discarded
                 // and generated again until one without that shape appears.
                 Regex regEx = new Regex(@"\d(e|E)\d*");
-                Match Match_reg = regEx.Match(strNew);
-                if (!Match_reg.Success)
+                Match match = regEx.Match(strNew);
+                if (!match.Success)
                     break;
                 // A pattern or set that keeps making that shape fails the step instead of looping
                 // without end.
