@@ -30,41 +30,40 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.TaskActions
 
         protected override void ExecuteStep(ExecuteArgs args)
         {
-            var p = args.Parameters;
             EnableDisableTaskBinder binder = (EnableDisableTaskBinder)args.Binder;
 
-            string mTask = binder.RManagedTask;
+            string managedTask = binder.RManagedTask;
             // file, password and enable are fields that hold over from one run to the next. Each
             // run overwrites them before use.
-            file = mTask;
+            file = managedTask;
 
             if (binder.EnableDisable == EnableDisable.Enable)
             {
                 enable = true;
-                Log(R.ActivityRunningEnableTask, mTask);
+                Log(R.ActivityRunningEnableTask, managedTask);
             }
             else
             {
                 enable = false;
-                Log(R.ActivityRunningDisableTask, mTask);
+                Log(R.ActivityRunningDisableTask, managedTask);
             }
 
             password = binder.TaskPassword;
 
             // The ID is looked up outside the try, so a failure here is not turned into
             // TaskFailure.
-            var taskid = GetManagedTaskId(mTask);
+            var taskId = GetManagedTaskId(managedTask);
 
-            var gui = new ManagedObjectAccessRequestConstruct();
-            gui.ID = taskid;
-            gui.Password = password;
-            var ids = new System.Collections.Generic.List<ManagedObjectAccessRequestConstruct>();
-            ids.Add(gui);
+            var request = new ManagedObjectAccessRequestConstruct();
+            request.ID = taskId;
+            request.Password = password;
+            var requests = new System.Collections.Generic.List<ManagedObjectAccessRequestConstruct>();
+            requests.Add(request);
 
             try
             {
                 AutomateManager.OpenConnection();
-                AutomateManager.RequestTaskEnabledChanged(ids, enable);
+                AutomateManager.RequestTaskEnabledChanged(requests, enable);
                 // Gives the server a short gap to respond before pending messages are pumped. Any
                 // failure is reported only as noResponse.
                 Thread.Sleep(250);

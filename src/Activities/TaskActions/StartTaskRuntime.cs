@@ -20,10 +20,9 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.TaskActions
 
         protected override void ExecuteStep(ExecuteArgs args)
         {
-            var p = args.Parameters;
             StartTaskBinder binder = (StartTaskBinder)args.Binder;
 
-            string tpassword = binder.TaskPassword;
+            string taskPassword = binder.TaskPassword;
 
             // In BPA mode only the task file is used, whatever TaskColumns says.
             if (InfoManager.IsBPA)
@@ -32,7 +31,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.TaskActions
                 Log(R.StartTask_f, file);
                 try
                 {
-                    StartSubtaskUsingTaskFile(file, tpassword);
+                    StartSubtaskUsingTaskFile(file, taskPassword);
                 }
 
                 catch (Exception ex)
@@ -53,15 +52,15 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.TaskActions
 
                     try
                     {
-                        StartSubtaskUsingTaskFile(file, tpassword);
+                        StartSubtaskUsingTaskFile(file, taskPassword);
                     }
                     catch (CannotStartTaskException)
                     {
                         {
-                            var ErrorText = string.Format(R.TaskFileDoesNotExist, file);
+                            var errorText = string.Format(R.TaskFileDoesNotExist, file);
                             Muffle(() =>
                             {
-                                throw new ActivityException(AutomateActionErrors.TaskFileDoesNotExist, ErrorText);
+                                throw new ActivityException(AutomateActionErrors.TaskFileDoesNotExist, errorText);
                             });
                         }
                     }
@@ -85,19 +84,19 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.TaskActions
                     if (string.IsNullOrEmpty(managedTaskId) &&
                         string.IsNullOrEmpty(rManagedTask))
                     {
-                        var ErrorText = string.Format(R.NoSuchTaskName, rManagedTask);
+                        var errorText = string.Format(R.NoSuchTaskName, rManagedTask);
                         // If Muffle swallows the error, the step ends without starting a task.
                         Muffle(() =>
                         {
-                            throw new ActivityException(AutomateActionErrors.TaskFileDoesNotExist, ErrorText);
+                            throw new ActivityException(AutomateActionErrors.TaskFileDoesNotExist, errorText);
                         });
                         return;
                     }
 
                     try
                     {
-                        if (!string.IsNullOrEmpty(managedTaskId)) StartSubtaskUsingId(managedTaskId, tpassword);
-                        else StartSubtaskUsingManagedTaskName(rManagedTask, tpassword);
+                        if (!string.IsNullOrEmpty(managedTaskId)) StartSubtaskUsingId(managedTaskId, taskPassword);
+                        else StartSubtaskUsingManagedTaskName(rManagedTask, taskPassword);
                     }
                     catch (Exception ex)
                     {

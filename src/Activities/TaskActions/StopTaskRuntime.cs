@@ -12,7 +12,6 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.TaskActions
 
         protected override void ExecuteStep(ExecuteArgs args)
         {
-            var p = args.Parameters;
             StopTaskBinder binder = (StopTaskBinder)args.Binder;
 
             // Current-task and all-instance stops always pass error 0 and an empty note.

@@ -22,17 +22,16 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.TaskActions
 
         protected override void ExecuteStep(ExecuteArgs args)
         {
-            var p = args.Parameters;
             TriggerTaskBinder binder = (TriggerTaskBinder)args.Binder;
 
-            var mTask = binder.RManagedTask;
+            var managedTask = binder.RManagedTask;
             var password = binder.TaskPassword;
 
-            Log(R.ActivityRunningTriggeringTask, mTask);
-            var taskid = GetManagedTaskId(mTask);
+            Log(R.ActivityRunningTriggeringTask, managedTask);
+            var taskId = GetManagedTaskId(managedTask);
 
             // If Muffle swallows this error, the step ends without a run request.
-            if (string.IsNullOrEmpty(taskid))
+            if (string.IsNullOrEmpty(taskId))
             {
                 Muffle(() => 
                 {
@@ -44,7 +43,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.TaskActions
             try
             {
                 AutomateManager.OpenConnection();
-                AutomateManager.RequestTaskRun(taskid, password);
+                AutomateManager.RequestTaskRun(taskId, password);
                 // Same short wait before pumping messages as for enable and disable, so the
                 // server's reply can be handled.
                 Thread.Sleep(250);
