@@ -11,7 +11,6 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.AutoMateActions
     {
         protected override void ExecuteStep(ExecuteArgs args)
         {
-            AmlParam amlParam = args.Parameters;
             // The cast throws InvalidCastException if the step was bound with a different binder
             // type.
             ShutdownAutoMateBinder binder = (ShutdownAutoMateBinder)args.Binder;
@@ -31,7 +30,6 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.AutoMateActions
     {
         protected override void ExecuteStep(ExecuteArgs args)
         {
-            AmlParam aml = args.Parameters;
             WriteToLogBinder binder = (WriteToLogBinder)args.Binder;
             string logmessage = binder.RLog;
             // The checks are separate ifs, not else-if, so each level matches at most one branch.

@@ -22,9 +22,8 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.AutoMateActions
 		}
 		protected override void ExecuteStep(ExecuteArgs args)
 		{
-			var parameters = args.Parameters;
 			var binder = (BackupAutoMateBinder)args.Binder;
-			bool backupTaskTrigger = binder.BackupTasks;
+			bool backupTasks = binder.BackupTasks;
 			bool includeConstant = binder.IncludeConstant;
 			bool overwrite = binder.Ovewrite;
 			var fileName = binder.RArchiveFile;
@@ -48,7 +47,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.AutoMateActions
 				// directly on the calling thread.
 				ThreadExecution.Execute(new ThreadExecution.Function(() =>
 				{
-					AutomateManager.RequestDataBackup(backupTaskTrigger, includeConstant, fileName);
+					AutomateManager.RequestDataBackup(backupTasks, includeConstant, fileName);
 				}), this);
 
 			}

@@ -20,7 +20,6 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.BasicScript
 	{
 		protected override void ExecuteStep(ExecuteArgs args)
 		{
-			var parameters = args.Parameters;
 			var binder = (ExecuteBinder) args.Binder;
 			var script = binder.Script;
 
