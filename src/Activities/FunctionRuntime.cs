@@ -36,7 +36,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
         /// <summary>
         /// Create/Update structure adding all leaf elements of the returned object
         /// Arrays are created in a special way, using only the first element of the array
-        /// This is required to preserve type information for the base types within tyoe
+        /// This is required to preserve type information for the base types within type
         /// If we do not use the first element, serialization and deserialization on the
         /// client side fail to determine the appropriate type for the base type variables.
         /// The developer should always populate the first element of the array to preserve this information
@@ -101,7 +101,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
                             var count = (obj as IEnumerable).Cast<object>().ToArray().Length;
                             Array ary = Array.CreateInstance(gType[0], count);
                             var i = 0;
-                            foreach (var el in (obj as IEnumerable) as IEnumerable)
+                            foreach (var el in obj as IEnumerable)
                             {
                                 ary.SetValue(el, i++);
                             }
@@ -110,7 +110,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
                         else
                         {
                             int i = 0;
-                            foreach (var el in (obj as IEnumerable) as IEnumerable)
+                            foreach (var el in obj as IEnumerable)
                             {
                                 this.UpdateStructureFromObject(string.Format("{0}.{1}({2})", structureName, pInfo.Name, i++), el);
                             }
@@ -546,14 +546,14 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
                             // as resultStructure(i). The size dictionary is shared, so it collects
                             // sizes across all elements.
                             int upper = ary.GetUpperBound(0) + 1;
-                            Dictionary<string, string> member_array = new Dictionary<string, string>();
+                            Dictionary<string, string> arrayMembers = new Dictionary<string, string>();
                             for (int i = 0; i < upper; i++)
                             {
                                 object element = ary.GetValue(i);
                                 if (element != null)
                                 {
-                                    this.UpdateDictionaryFromObject(resultStructure, element, member_array);
-                                    base.DeclareMembers(string.Format("{0}({1})", resultStructure, i), elType, upper, 0, 0, member_array);
+                                    this.UpdateDictionaryFromObject(resultStructure, element, arrayMembers);
+                                    base.DeclareMembers(string.Format("{0}({1})", resultStructure, i), elType, upper, 0, 0, arrayMembers);
                                     this.UpdateStructureFromObject(string.Format("{0}({1})", resultStructure, i), element);
                                 }
                             }
@@ -570,7 +570,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
                         var count = (returnObject as IEnumerable).Cast<object>().ToArray().Length;
                         Array ary = Array.CreateInstance(gType[0], count);
                         var i = 0;
-                        foreach (var el in (returnObject as IEnumerable) as IEnumerable)
+                        foreach (var el in returnObject as IEnumerable)
                         {
                             ary.SetValue(el, i++);
                         }
@@ -582,9 +582,9 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
             {
                 // For a single object, array sizes are collected first so that DeclareMembers can
                 // size member arrays before values are written.
-                Dictionary<string, string> member_array = new Dictionary<string, string>();
-                this.UpdateDictionaryFromObject(resultStructure, returnObject, member_array);
-                base.DeclareMembers(resultStructure, t, 0, 0, 0, member_array);
+                Dictionary<string, string> arrayMembers = new Dictionary<string, string>();
+                this.UpdateDictionaryFromObject(resultStructure, returnObject, arrayMembers);
+                base.DeclareMembers(resultStructure, t, 0, 0, 0, arrayMembers);
                 this.UpdateStructureFromObject(resultStructure, returnObject);
             }
         }

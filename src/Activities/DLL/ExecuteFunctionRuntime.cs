@@ -169,26 +169,26 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.DLL
                                                 //eg. DataTable, Arraylist
                                                 else if (typeof(System.Collections.IEnumerable).IsAssignableFrom(argObjectType))
                                                 {
-                                                    System.Type[] ListTypeParams;
+                                                    System.Type[] listTypeParams;
                                                     // Check if the return type is an Array 
                                                     if (argObjectType.IsArray)
                                                     {
-                                                        System.Type po = argObjectType.GetElementType();
+                                                        System.Type elementType = argObjectType.GetElementType();
 
-                                                        if (po != null && ActivityRuntime.IsPrimitive(po))
+                                                        if (elementType != null && ActivityRuntime.IsPrimitive(elementType))
                                                         {
-                                                            Array dl = GetArray(po, argValue);
-                                                            if (dl != null) argsObjectList.Add(dl);
+                                                            Array elementArray = GetArray(elementType, argValue);
+                                                            if (elementArray != null) argsObjectList.Add(elementArray);
                                                         }
                                                     }
                                                     // we will check if this list is primitive type.
                                                     // if it is primitive type, we decode argValue as a csv and
                                                     // then convert each element to the primitive collection item
                                                     // which the input collection was instantiated with.
-                                                    else if ((ListTypeParams = argObjectType.GetGenericArguments()) != null &&
-                                                        ListTypeParams.Length == 1 && ActivityRuntime.IsPrimitive(ListTypeParams[0]))
+                                                    else if ((listTypeParams = argObjectType.GetGenericArguments()) != null &&
+                                                        listTypeParams.Length == 1 && ActivityRuntime.IsPrimitive(listTypeParams[0]))
                                                     {
-                                                        Array arrayValue = GetArray(ListTypeParams[0], argValue);
+                                                        Array arrayValue = GetArray(listTypeParams[0], argValue);
                                                         if (arrayValue != null) argsObjectList.Add(arrayValue);
                                                     }
                                                 }
@@ -366,11 +366,11 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.DLL
 
                 // Only the simple name before the first comma is used, so version and culture are
                 // ignored when matching.
-                var assName = args.Name.Split(',');
+                var nameParts = args.Name.Split(',');
 
-                if (assName != null && assName.Length > 0)
+                if (nameParts != null && nameParts.Length > 0)
                 {
-                    var assemblyFile = $"{path}{System.IO.Path.DirectorySeparatorChar}{assName[0]}.dll";
+                    var assemblyFile = $"{path}{System.IO.Path.DirectorySeparatorChar}{nameParts[0]}.dll";
 
                     // Only dependencies sitting next to the loaded DLL are resolved; returning
                     // null lets the normal lookup continue.
