@@ -38,13 +38,13 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                 if (st != null && st.DerivedType != null)
                 {
                     //Dictionary for saving property's name and default value
-                    //which will be created with DeclearMemories method
-                    Dictionary<string, string> Properties = new Dictionary<string, string>();
+                    //which will be created with DeclareMembers method
+                    Dictionary<string, string> properties = new Dictionary<string, string>();
 
                     // Non-greedy, so for "Name(Value)" the match is "(Value)" and the parentheses
                     // are kept in examElement.
                     string pattern = @"\((.*?)\)";
-                    // Did not try to combine with DeclearMemories method
+                    // Did not try to combine with DeclareMembers method
                     // since the Property type equals "type +- value list", 
                     // It need those names and values in advance
                     foreach (Property newProperty in binder.PropertyList)
@@ -74,7 +74,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                                 bufferName = bufferName.Replace(examElement, string.Empty);
                             }
 
-                            // Elements with no parenthesised part add nothing to Properties.
+                            // Elements with no parenthesised part add nothing to properties.
                             if (!string.IsNullOrWhiteSpace(examElement))
                             {
                                 string defaultValue = string.Empty;
@@ -83,15 +83,15 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                                 // TryGetValue leaves defaultValue null when the key is absent.
                                 // string.Compare ranks any string above null, so a new name is
                                 // always added.
-                                Properties.TryGetValue(bufferName, out defaultValue);
+                                properties.TryGetValue(bufferName, out defaultValue);
                                 //Keep value if it's provided either default value 
                                 //or property value
                                 if (string.Compare(examElement, defaultValue) > 0)
                                 {
-                                    if (Properties.ContainsKey(bufferName))
-                                        Properties.Remove(bufferName);
+                                    if (properties.ContainsKey(bufferName))
+                                        properties.Remove(bufferName);
 
-                                    Properties.Add(bufferName, examElement);
+                                    properties.Add(bufferName, examElement);
                                 }
 
                             }
@@ -112,9 +112,9 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
 
                     // This must come before the updates below, because they pass false for
                     // declaring and need the members to exist already.
-                    DeclareMembers(rResultStructure, st.DerivedType, rows, columns, depth, Properties, false);
+                    DeclareMembers(rResultStructure, st.DerivedType, rows, columns, depth, properties, false);
 
-                    //Since we declared all members here, set the declareMemeber = false
+                    //Since we declared all members here, set the declareMember = false
                     //when updating value, otherwise the member will be declared once again
                     foreach (Property newProperty in binder.PropertyList)
                     {

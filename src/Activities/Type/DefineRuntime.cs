@@ -60,9 +60,8 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
 
             // A fresh GUID assembly name on every run means the same type name can be emitted into
             // separate dynamic assemblies without clashing.
-            Guid g = Guid.NewGuid();
             AssemblyName assemblyName = new AssemblyName();
-            assemblyName.Name = g.ToString();
+            assemblyName.Name = Guid.NewGuid().ToString();
             AssemblyBuilder assemblyBuilder = Thread.GetDomain().DefineDynamicAssembly(assemblyName, AssemblyBuilderAccess.RunAndSave);
             ModuleBuilder moduleBuilder = assemblyBuilder.DefineDynamicModule("TempModule", "TempModule.dll");
             TypeBuilder typeBuilder = moduleBuilder.DefineType(typeName, TypeAttributes.Public);

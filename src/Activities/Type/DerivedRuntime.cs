@@ -58,8 +58,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                     // Set WebService Authentication
                     if (authType != AuthMode.None)
                     {
-                        string password = string.Empty;
-                        password = binder.Password;
+                        string password = binder.Password;
                         client.SetWebServiceAuthentication(authType, binder.Username, password, binder.Domain);
                     }
 

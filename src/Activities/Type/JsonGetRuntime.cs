@@ -21,7 +21,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
             {
                 var jsonHandler = binder.RJsonObject;
                 var jsonClient = (IJsonClient)this.GetSession(jsonHandler);
-                var dt = (DataTable)null;
+                DataTable dt = null;
 
                 this.Progress = 45;
                 // The table is only made when a dataset is requested; a null table tells GetValues
