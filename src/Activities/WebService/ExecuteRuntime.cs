@@ -41,7 +41,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
             string requestVariable = binder.RequestVariable;
             string responseVariable = binder.ResponseVariable;
             string resultStructure = binder.ResultStructure;
-            int _timeout = binder.RTimeout;
+            int timeout = binder.RTimeout;
             var ignoreWarnings = binder.IgnoreWarnings;
 
             Log(R.ActivityRunningWebServiceExecute, methodName, webServiceURL);
@@ -53,7 +53,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
 
                 // Only Soap and Soap12 are produced here, so any SoapVersion other than Soap is
                 // sent as Soap12.
-                DynamicWebServiceProxy mp = new DynamicWebServiceProxy()
+                DynamicWebServiceProxy client = new DynamicWebServiceProxy()
                 {
                     Wsdl = webServiceURL,
                     IgnoreWarnings = ignoreWarnings,
@@ -64,11 +64,9 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
                 // no password value is read at all.
                 if (authType != AuthMode.None)
                 {
-                    var pwd = string.Empty;
+                    var password = GetCredentialValue(binder.Password);
 
-                    pwd = GetCredentialValue(binder.Password);
-
-                    mp.SetWebServiceAuthentication(authType, binder.Username, pwd, binder.Domain);
+                    client.SetWebServiceAuthentication(authType, binder.Username, password, binder.Domain);
                 }
 
                 // A passphrase is passed only when one is given, so an unprotected certificate
@@ -79,32 +77,32 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
                     var certFilePath = binder.Certificate;
                     if (!string.IsNullOrWhiteSpace(binder.Passphrase))
                     {
-                        mp.ClientCertificate = new X509Certificate2(certFilePath, binder.Passphrase);
+                        client.ClientCertificate = new X509Certificate2(certFilePath, binder.Passphrase);
                     }
                     else
                     { 
-                        mp.ClientCertificate = new X509Certificate2(certFilePath);
+                        client.ClientCertificate = new X509Certificate2(certFilePath);
                     }
                 }
 
-                mp.TypeName = typeName;
-                mp.MethodName = methodName;
+                client.TypeName = typeName;
+                client.MethodName = methodName;
 
                 // Message capture is switched on only when a request or response variable is set,
                 // and it must happen before BuildProxy so the generated proxy includes it.
                 if (!string.IsNullOrEmpty(requestVariable) || !string.IsNullOrEmpty(responseVariable))
                 {
-                    mp.EnableMessageAccess = true;
+                    client.EnableMessageAccess = true;
                 }
 
                 // BuildProxy must run before CreateProxyInstance, and both before Timeout, Proxy
                 // and AddParameter, because those act on the built proxy and its ProxyAssembly.
-                mp.BuildProxy();
-                mp.CreateProxyInstance();
+                client.BuildProxy();
+                client.CreateProxyInstance();
                 
                 // The binder timeout is in seconds and the proxy takes milliseconds, so 30 becomes
                 // 30000; zero or negative leaves the proxy default.
-                if (_timeout > 0) mp.Timeout = _timeout * 1000;
+                if (timeout > 0) client.Timeout = timeout * 1000;
 
                 WebProxy proxy = null;
                 var pType = binder.ProxyType;
@@ -117,12 +115,12 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
                     // otherwise the proxy is used without credentials.
                     if (!string.IsNullOrWhiteSpace(binder.ProxyUser) && !string.IsNullOrWhiteSpace(binder.ProxyPassword))
                     {
-                        var pPwd = GetCredentialValue(binder.ProxyPassword);
+                        var proxyPassword = GetCredentialValue(binder.ProxyPassword);
 
-                        proxy.Credentials = new NetworkCredential(binder.ProxyUser, pPwd);
+                        proxy.Credentials = new NetworkCredential(binder.ProxyUser, proxyPassword);
                     }
 
-                    mp.Proxy = proxy;
+                    client.Proxy = proxy;
                 }
 
                 // Parameters are added in list order, so that order must match the web method
@@ -136,7 +134,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
                     // UInt16, Int32, UInt32, Int64, UInt64, Single, Double, Decimal
                     if (Actions.Utilities.IsPrimitiveType(argType))
                     {
-                        mp.AddParameter(Actions.Utilities.CreateObject(argType, argValue));
+                        client.AddParameter(Actions.Utilities.CreateObject(argType, argValue));
                     }
                     // File
                     else if (argType.Equals("Byte[]"))
@@ -148,12 +146,12 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
                         {
                             // When the value names an existing file, its bytes are sent; otherwise
                             // the value text itself is sent as UTF-8 bytes.
-                            mp.AddParameter(File.ReadAllBytes(argValue));
+                            client.AddParameter(File.ReadAllBytes(argValue));
                         }
                         else
                         {
                             object fileObject = Encoding.UTF8.GetBytes(argValue);
-                            mp.AddParameter(fileObject);
+                            client.AddParameter(fileObject);
                         }
                     }
                     // Primitive Arrays: from String[] to Decimal[]
@@ -169,7 +167,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
                       Array arrayValue = GetArray(arrType, argValue);
                       // A value that cannot be turned into an array adds no parameter at all,
                       // which shifts the remaining arguments and can cause a count mismatch.
-                      if (arrayValue != null) mp.AddParameter(arrayValue);
+                      if (arrayValue != null) client.AddParameter(arrayValue);
                     }
                     else
                     {
@@ -183,7 +181,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
                         if (!isArrayType)
                         {
                             //Verify if this object type exists in proxy dll
-                            object argObject = GetObjectFromAssembly(mp.ProxyAssembly, argType);
+                            object argObject = GetObjectFromAssembly(client.ProxyAssembly, argType);
 
                             if (argObject != null)
                             {
@@ -195,12 +193,12 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
                                     // Enum names match without regard to case; an unknown name
                                     // throws and is reported as ExecuteFailed.
                                     argObject = Enum.Parse(argObjectType, argValue, ignoreCase: true);
-                                    mp.AddParameter(argObject);
+                                    client.AddParameter(argObject);
                                 }
                                 else
                                 {
-                                    object argValueObject = UpdateObjectFromStructure(argObject, argValue, mp.ProxyAssembly);
-                                    mp.AddParameter(argValueObject);
+                                    object argValueObject = UpdateObjectFromStructure(argObject, argValue, client.ProxyAssembly);
+                                    client.AddParameter(argValueObject);
                                 }
                             }
                         }
@@ -208,7 +206,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
                         {
                             //For Array of complex objects in the proxy assembly
                             var trimmedType = argType.Substring(0, argType.IndexOf('['));
-                            var argObject = GetObjectFromAssembly(mp.ProxyAssembly, trimmedType);
+                            var argObject = GetObjectFromAssembly(client.ProxyAssembly, trimmedType);
 
                             if (argObject != null)
                             {
@@ -227,8 +225,8 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
                                     {
                                         // Each element gets its own new instance so the array
                                         // entries do not share one object.
-                                        var argValueObject = GetObjectFromAssembly(mp.ProxyAssembly, argObject.GetType().FullName);
-                                        argValueObject = UpdateObjectFromStructure(argValueObject, string.Format("{0}({1})", argValue, k), mp.ProxyAssembly);
+                                        var argValueObject = GetObjectFromAssembly(client.ProxyAssembly, argObject.GetType().FullName);
+                                        argValueObject = UpdateObjectFromStructure(argValueObject, string.Format("{0}({1})", argValue, k), client.ProxyAssembly);
                                         objArray.SetValue(argValueObject, k);
                                     }
                                     else
@@ -238,14 +236,14 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
                                     }
                                 }
 
-                                mp.AddParameter(objArray);
+                                client.AddParameter(objArray);
                             }
                         }
                     }
                 }
 
                 // Assuming that the initial method calls returns something, we should watch out for NULLs
-                var resultObject = mp.InvokeCall();
+                var resultObject = client.InvokeCall();
 
                 // A null result or a Void return type skips the result variable and structure, but
                 // the request and response below are still stored.
@@ -287,12 +285,12 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.WebService
 
                 if (!string.IsNullOrEmpty(requestVariable))
                 {
-                    UpdateVariable(requestVariable, mp.SoapRequest);
+                    UpdateVariable(requestVariable, client.SoapRequest);
                 }
 
                 if (!string.IsNullOrEmpty(responseVariable))
                 {
-                    UpdateVariable(responseVariable, mp.SoapResponse);
+                    UpdateVariable(responseVariable, client.SoapResponse);
                 }
             }
             catch (AutoMateException aex)
