@@ -60,9 +60,9 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.BasicScript
 				// Only CRLF line endings split lines; LF-only text stays a single line.
 				string[] lines = script.Split(new string[] { "\r\n" }, StringSplitOptions.None);
 
-				bool isRegisterMethod = false;
-				bool isRegisterVariable = false;
-				bool isMainSub = false;
+				bool isInMainSub = false;
+				bool isInPrivateMethod = false;
+				bool hasMainSub = false;
 
 				StringBuilder mainSubScript = new StringBuilder();
 
@@ -74,7 +74,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.BasicScript
 					// line is what gets appended.
 					string line = lines[i].ToUpper().Trim();
 
-					if (!isRegisterMethod)
+					if (!isInMainSub)
 					{
 						// Everything from Sub Main to its End Sub is collected as the body that is
 						// executed.
@@ -82,26 +82,26 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.BasicScript
 						{
 							mainSubScript.AppendLine(lines[i]);
 
-							isRegisterMethod = true;
-							isMainSub = true;
+							isInMainSub = true;
+							hasMainSub = true;
 							continue;
 						}
 						// Private subs and functions go with the executed body, not with the
 						// registered methods.
 						if (line.IndexOf("PRIVATE SUB") == 0 || line.IndexOf("PRIVATE FUNC") == 0)
 						{
-							isRegisterVariable = true;
+							isInPrivateMethod = true;
 							mainSubScript.AppendLine(lines[i]);
 
 							continue;
 						}
-						if ((line.IndexOf("END SUB") == 0 || line.IndexOf("END FUNC") == 0) && isRegisterVariable)
+						if ((line.IndexOf("END SUB") == 0 || line.IndexOf("END FUNC") == 0) && isInPrivateMethod)
 						{
-							isRegisterVariable = false;
+							isInPrivateMethod = false;
 							mainSubScript.AppendLine(lines[i]);
 							continue;
 						}
-						if (!isRegisterVariable)
+						if (!isInPrivateMethod)
 						{
 							if (line.IndexOf("'#REFERENCE") == 0)
 							{
@@ -127,7 +127,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.BasicScript
 
 						if (line.IndexOf("END SUB") == 0)
 						{
-							isRegisterMethod = false;
+							isInMainSub = false;
 
 						}
 					}
@@ -136,7 +136,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.BasicScript
 					RegisterScriptMethod(registeredMethods.ToString());
 
 				// A Main that was present but produced an empty body still runs.
-				if (mainSubScript.Length > 0 || isMainSub)
+				if (mainSubScript.Length > 0 || hasMainSub)
 				{
 					ExecuteScript(mainSubScript.ToString());
 				}
