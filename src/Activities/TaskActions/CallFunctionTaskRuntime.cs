@@ -28,14 +28,14 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.TaskActions
                 // function runs for its side effects only.
                 if (!string.IsNullOrEmpty(storedVar))
                 {
-                    Log(R.ActivityRunningCallFunciton, functionName, storedVar);
+                    Log(R.ActivityRunningCallFunction, functionName, storedVar);
                     //Expand a AM string like "%Reset Memory()%" where member is a Function instead of a Property.
                     UpdateVariable(storedVar, "%" + functionName + "%", false, false, true);
                 }
                 else
                 {
                     //Call a Function only, it doesn't return a value, .e.g Reset Memory, Close Application, etc.
-                    Log(R.ActivityRunningCallFuncitonOnly, functionName);
+                    Log(R.ActivityRunningCallFunctionOnly, functionName);
                     //Expand a AM string like "%Reset Memory()%" where member is a Function instead of a Property.
                     ExpandAutoMateString("%" + functionName + "%");
                 }

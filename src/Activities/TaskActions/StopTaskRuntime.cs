@@ -23,12 +23,12 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.TaskActions
             //Stop Current Task
             if (binder.StopTaskColumns == StopTaskColumns.CurrentTask)
             {
-                Log(R.ActivingStopingTask_f);
+                Log(R.ActivityStoppingTask);
                 StopTask((Plugins.StopMode)AutomateStopMode.CurrentTask, note, error);
             }
             if (binder.StopTaskColumns == StopTaskColumns.AllTaskInstance)
             {
-                Log(R.ActivingStopingTask_f);
+                Log(R.ActivityStoppingTask);
                 StopTask((Plugins.StopMode)AutomateStopMode.AllTaskInstance, note, error);
             }
 

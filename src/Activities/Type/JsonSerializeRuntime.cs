@@ -46,7 +46,7 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                         typeName = type.DerivedType.ToString();
                     }
                     else
-                        throw new AutoMate.Plugins.ActivityException(Actions.AdvancedErrors.ObjectNotExistFailed, string.Format(R.ObjNotEixst, resultStructure));
+                        throw new AutoMate.Plugins.ActivityException(Actions.AdvancedErrors.ObjectNotExistFailed, string.Format(R.ObjNotExist, resultStructure));
                 }
                 else
                 {
