@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using AutoMate.Plugins.Advanced.Data;
-using AutoMate.Plugins.Advanced.WebService;
+using AutoMate.Plugins.Advanced.Binders.WebService;
 using AutoMate.Plugins.Runtime;
 
 namespace AutoMate.Plugins.Advanced.Binders.Type
@@ -34,21 +34,11 @@ namespace AutoMate.Plugins.Advanced.Binders.Type
         Dll
     }
 
-    public class DerivedBinder : Binder
+    public class DerivedBinder : WsdlBinder
     {
         public DerivedMode Define { get; set; }
-        public string Wsdl { get; set; }
-        public string RWsdl => RFilter(Wsdl, nameof(Wsdl));
         public string DllPath { get; set; }
         public string RDllPath => RFilter(DllPath, nameof(DllPath));
-        public AuthMode AuthType { get; set; }
-        public SoapVersion Protocol { get; set; }
-        public bool IgnoreWarnings { get; set; }
-        public string Username { get; set; }
-        public string Password { get; set; }
-        public string Domain { get; set; }
-        public string Certificate { get; set; }
-        public string Passphrase { get; set; }
     }
 
     public class JsonAddBinder : Binder
@@ -123,8 +113,10 @@ namespace AutoMate.Plugins.Advanced.Binders.Type
         public int RJsonIndexToDelete => RFilterInt(IndexToDelete, nameof(IndexToDelete));
     }
 
-    public class JsonDeserializeBinder : Binder
+    /// <summary>The settings of the steps that turn JSON text into a structure and back.</summary>
+    public abstract class JsonStructureBinder : Binder
     {
+        /// <summary>The JSON text (Deserialize), or the variable that gets it (Serialize).</summary>
         public string JsonString { get; set; }
         public string ResultStructure { get; set; }
         public string RResultStructure => RFilter(ResultStructure, nameof(ResultStructure));
@@ -132,6 +124,8 @@ namespace AutoMate.Plugins.Advanced.Binders.Type
         public int RMaxLength => RFilterInt(MaxLength, nameof(MaxLength));
         public string TypeName { get; set; }
     }
+
+    public class JsonDeserializeBinder : JsonStructureBinder { }
 
     /// <summary>The settings of the steps that read a JSON document into a variable.</summary>
     public abstract class JsonResultBinder : JsonPathBinder
@@ -147,15 +141,8 @@ namespace AutoMate.Plugins.Advanced.Binders.Type
 
     public class JsonGetSizeBinder : JsonResultBinder { }
 
-    public class JsonSerializeBinder : Binder
+    public class JsonSerializeBinder : JsonStructureBinder
     {
-        /// <summary>The variable that gets the JSON text.</summary>
-        public string JsonString { get; set; }
-        public string ResultStructure { get; set; }
-        public string RResultStructure => RFilter(ResultStructure, nameof(ResultStructure));
-        public string MaxLength { get; set; } = "2097152";
-        public int RMaxLength => RFilterInt(MaxLength, nameof(MaxLength));
-        public string TypeName { get; set; }
         public string RTypeName => RFilter(TypeName, nameof(TypeName));
         public bool FormattedText { get; set; }
     }

@@ -5,10 +5,23 @@ using AutoMate.Plugins.Runtime;
 
 namespace AutoMate.Plugins.Advanced.Binders.WebService
 {
-    public class ExecuteBinder : Binder
+    /// <summary>The settings of the steps that read a web service's WSDL.</summary>
+    public abstract class WsdlBinder : Binder
     {
         public string Wsdl { get; set; }
         public string RWsdl => RFilter(Wsdl, nameof(Wsdl));
+        public bool IgnoreWarnings { get; set; }
+        public AuthMode AuthType { get; set; }
+        public SoapVersion Protocol { get; set; }
+        public string Username { get; set; }
+        public string Password { get; set; }
+        public string Domain { get; set; }
+        public string Certificate { get; set; }
+        public string Passphrase { get; set; }
+    }
+
+    public class ExecuteBinder : WsdlBinder
+    {
         public string TypeName { get; set; }
         public string RTypeName => RFilter(TypeName, nameof(TypeName));
         public string MethodName { get; set; }
@@ -21,14 +34,6 @@ namespace AutoMate.Plugins.Advanced.Binders.WebService
         /// <summary>Seconds; 0 keeps the proxy's default.</summary>
         public string Timeout { get; set; }
         public int RTimeout => RFilterInt(Timeout, nameof(Timeout));
-        public bool IgnoreWarnings { get; set; }
-        public AuthMode AuthType { get; set; }
-        public SoapVersion Protocol { get; set; }
-        public string Username { get; set; }
-        public string Password { get; set; }
-        public string Domain { get; set; }
-        public string Certificate { get; set; }
-        public string Passphrase { get; set; }
         public ProxyType ProxyType { get; set; }
         public string ProxyServer { get; set; }
         public string ProxyPort { get; set; }
