@@ -12,7 +12,7 @@ namespace AutoMate.Plugins.Advanced.Tests
 
         public DllTests()
         {
-            dll = runner.CompileDll("store.dll", @"namespace Store {
+            dll = runner.CompileDll("store.dll", @"using System.Collections.Generic; namespace Store {
                 public enum Color { Red, Green }
                 public class Order { public string Sku { get; set; } public int Qty { get; set; }
                     public System.Collections.Generic.IList<int> Codes { get; set; } public int Total { get { return Qty * 2; } } }
@@ -20,6 +20,7 @@ namespace AutoMate.Plugins.Advanced.Tests
                     public int Copies(Color c) { int n = 0; foreach (var a in System.AppDomain.CurrentDomain.GetAssemblies()) if (a.GetName().Name == ""store"") n++; return n; }
                     public int Add(int a, int b) { return a + b; }
                     public Order Double(Order o) { return new Order { Sku = o.Sku, Qty = o.Qty * 2 }; }
+                    public Order[] Split(string s, int n) { return new[] { new Order { Sku = s, Codes = new List<int> { n, n + 1, n + 2 } }, new Order { Sku = s + ""2"", Codes = new List<int> { n * 2 } } }; }
                     public static string Join(int[] values, Color color) { return string.Join("","", values) + "":"" + color; }
                 } }");
         }
@@ -37,15 +38,21 @@ namespace AutoMate.Plugins.Advanced.Tests
         }
 
         [Fact]
-        public void ExecuteFunctionPassesAStructureAsAnObjectAndReturnsOneIntoAStructure()
+        public void ExecuteFunctionPassesAStructureAsAnObjectAndReturnsOneOrAnArrayOfThemIntoStructures()
         {
             string[] output = runner.RunProgram($@"<Type.Derived Define='Dll' DllPath='{dll}'/>
                 <Type.CreateObject TypeName='Store.Order' ResultStructure='O'><Property Name='O.Sku' Value='x1'/><Property Name='O.Qty' Value='4'/></Type.CreateObject>"
-                + Call("Double", "Store.Order", "ResultStructure='R'", "Store.Order O") + Call("Double", "Store.Order", "ResultStructure='R2'", "Store.Order R"));
+                + Call("Double", "Store.Order", "ResultStructure='R'", "Store.Order O") + Call("Double", "Store.Order", "ResultStructure='R2'", "Store.Order R")
+                + Call("Split", "Store.Order[]", "ResultStructure='B'", "String bin", "Int32 5"));
 
             Assert.Contains("R.Sku = x1", output);
             Assert.Contains("R.Qty = 8", output);
             Assert.Contains("R2.Qty = 16", output);
+            // Each element is the record B(i) itself, its array sized from the size kept under B.Codes.
+            Assert.Contains("B(1).Sku = bin2", output);
+            Assert.Contains("B(0).Codes(3) = 7", output);
+            Assert.Contains("B(1).Codes(1) = 10", output);
+            Assert.DoesNotContain(output, line => line.StartsWith("B(0)(0)"));
         }
 
         [Fact]

@@ -37,13 +37,22 @@ namespace AutoMate.Plugins.Advanced.Tests
         {
             var task = runner.RunOk(DefinePerson + @"<Type.CreateObject TypeName='Person' ResultStructure='P'>
                 <Property Name='P.Name' Value='Ada'/><Property Name='P.Home.City' Value='London'/>
-                <Property Name='P.Tags(3)' Value=''/><Property Name='P.Tags(0)' Value='x'/><Property Name='P.Tags(2)' Value='z'/>
+                <Property Name='P.Tags(3)' Value=''/><Property Name='P.Tags(0)' Value='x'/><Property Name='P.Tags(2)' Value='z'/><Property Name='P.Tags(10)' Value='ten'/>
+              </Type.CreateObject>
+              <Type.CreateObject TypeName='Person' ResultStructure='Q' IsArray='true' Rows='2'>
+                <Property Name='Q(0).Tags(2)' Value='a'/><Property Name='Q(1).Name' Value='Bo'/><Property Name='Q(1).Tags(1)' Value='b'/>
               </Type.CreateObject>");
 
             Assert.Equal("Ada", task.Variables.Get("P.Name"));
             Assert.Equal("London", task.Variables.Get("P.Home.City"));
-            Assert.Equal(3, runner.UpperBound(task, "P.Tags"));
+            // Sizes are compared as numbers, so (10) wins over (3).
+            Assert.Equal(10, runner.UpperBound(task, "P.Tags"));
             Assert.Equal("z", task.Variables.Get("P.Tags(2)"));
+            Assert.Equal("ten", task.Variables.Get("P.Tags(10)"));
+            // Each record's array member is sized from the size kept under Q.Tags.
+            Assert.Equal("a", task.Variables.Get("Q(0).Tags(2)"));
+            Assert.Equal("b", task.Variables.Get("Q(1).Tags(1)"));
+            Assert.Equal("Bo", task.Variables.Get("Q(1).Name"));
         }
 
         [Fact]

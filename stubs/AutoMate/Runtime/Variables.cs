@@ -15,6 +15,8 @@ namespace AutoMate.Plugins.Runtime
     {
         private static readonly Regex Element = new Regex(@"^(.+?)\(\s*(\d+)\s*(?:,\s*(\d+)\s*)?(?:,\s*(\d+)\s*)?\)$");
 
+        private static readonly Regex RowIndex = new Regex(@"\(\s*\d+\s*\)");
+
         private readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
         // The number of records of each structure declared with rows.
@@ -67,12 +69,13 @@ namespace AutoMate.Plugins.Runtime
 
         /// <summary>
         /// Declares name.Prop for each public property of the type: a primitive gets an empty value, an
-        /// array or list an array sized from arrayMembers["name.Prop"] ("(3)" or "(3,4)"), else one of
-        /// size 0, a class its own members. With rows, the records name(0) to name(rows - 1) are declared instead.
+        /// array or list an array sized from arrayMembers["name.Prop"] ("(3)" or "(3,4)"), or from the
+        /// same path without row indexes, else one of size 0, a class its own members. With rows, the
+        /// records name(0) to name(rows - 1) are declared instead, unless name is itself one record, S(i).
         /// </summary>
         public void DeclareMembers(string name, System.Type type, int rowCount, Dictionary<string, string> arrayMembers)
         {
-            if (rowCount <= 0)
+            if (rowCount <= 0 || Element.IsMatch(name))
             {
                 DeclareRecord(name, type, arrayMembers);
                 return;
@@ -91,7 +94,7 @@ namespace AutoMate.Plugins.Runtime
                 string size;
                 if (!ActivityRuntime.IsPrimitive(propertyType) && typeof(IEnumerable).IsAssignableFrom(propertyType))
                 {
-                    if (arrayMembers == null || !arrayMembers.TryGetValue(member, out size))
+                    if (arrayMembers == null || !arrayMembers.TryGetValue(member, out size) && !arrayMembers.TryGetValue(RowIndex.Replace(member, string.Empty), out size))
                         size = "(0)";
                     int[] sizes = size.Trim('(', ')', ' ').Split(',').Select(s => int.Parse(s, CultureInfo.InvariantCulture)).ToArray();
                     CreateArray(member, string.Empty, sizes[0], sizes.Length > 1 ? sizes[1] : 0, sizes.Length > 2 ? sizes[2] : 0);
