@@ -337,14 +337,26 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities
                 dict.TryGetValue(arrayPath, out oldDimString);
                 // The entry keeps the larger size in each dimension, so "(10)" replaces "(9)", and
                 // equal sizes leave the entry as it is.
-                if (oldDimString != null && newDimString.Length > 0)
-                    newDimString = "(" + string.Join(",", newDimString.Trim('(', ')').Split(',').Zip(oldDimString.Trim('(', ')').Split(','), (n, o) => Math.Max(int.Parse(n), int.Parse(o)))) + ")";
+                newDimString = LargerSize(newDimString, oldDimString);
                 if (newDimString != oldDimString)
                 {
                     if (dict.ContainsKey(arrayPath)) dict.Remove(arrayPath);
                     dict.Add(arrayPath, newDimString);
                 }
             }
+        }
+
+        // The larger of two sizes such as "(9)" and "(10)", as numbers in each dimension. Other
+        // text, such as a default value, keeps the one that sorts last.
+        internal static string LargerSize(string size, string oldSize)
+        {
+            if (oldSize == null)
+                return size;
+            string[] parts = size.Trim('(', ')').Split(','), oldParts = oldSize.Trim('(', ')').Split(',');
+            int number;
+            if (parts.Length != oldParts.Length || !parts.Concat(oldParts).All(p => int.TryParse(p, out number)))
+                return string.Compare(size, oldSize) > 0 ? size : oldSize;
+            return "(" + string.Join(",", parts.Zip(oldParts, (p, o) => Math.Max(int.Parse(p), int.Parse(o)))) + ")";
         }
 
         protected Array GetArray(System.Type arrayType, string arrayPath)

@@ -6,7 +6,6 @@ using AutoMate.Resources.Plugins.Advanced;
 using AutoMate.Plugins.Runtime;
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
 {
@@ -81,12 +80,13 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                                 string defaultValue = string.Empty;
                                 //Trim the preceding '.' then get its name and value
                                 bufferName = bufferName.TrimStart('.');
-                                // TryGetValue leaves defaultValue null when the key is absent,
-                                // and LargerSize then keeps examElement, so a new name is always added.
+                                // TryGetValue leaves defaultValue null when the key is absent, and
+                                // FunctionRuntime.LargerSize then keeps examElement, so a new name
+                                // is always added.
                                 properties.TryGetValue(bufferName, out defaultValue);
                                 //Keep value if it's provided either default value 
                                 //or property value
-                                string size = LargerSize(examElement, defaultValue);
+                                string size = FunctionRuntime.LargerSize(examElement, defaultValue);
                                 if (size != defaultValue)
                                 {
                                     if (properties.ContainsKey(bufferName))
@@ -138,19 +138,6 @@ namespace AutoMate.Plugins.Advanced.Runtime.Activities.Type
                 // inner message.
                 throw new ActivityException(AdvancedErrors.CreatingTypeFailed, string.Format(R.ErrorTypeFailed_f, ex.Message));
             }
-        }
-
-        // The larger of two sizes such as "(9)" and "(10)", as numbers in each dimension. Other
-        // text, such as a default value, keeps the one that sorts last.
-        private static string LargerSize(string size, string oldSize)
-        {
-            if (oldSize == null)
-                return size;
-            string[] parts = size.Trim('(', ')').Split(','), oldParts = oldSize.Trim('(', ')').Split(',');
-            int number;
-            if (parts.Length != oldParts.Length || !parts.Concat(oldParts).All(p => int.TryParse(p, out number)))
-                return string.Compare(size, oldSize) > 0 ? size : oldSize;
-            return "(" + string.Join(",", parts.Zip(oldParts, (p, o) => Math.Max(int.Parse(p), int.Parse(o)))) + ")";
         }
     }
 }
